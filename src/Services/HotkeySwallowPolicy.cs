@@ -1,0 +1,29 @@
+namespace SelriLio.Services;
+
+public static class HotkeySwallowPolicy
+{
+    private const int VK_LWIN = 0x5B;
+    private const int VK_RWIN = 0x5C;
+
+    /// <summary>
+    /// Hotkeys on a bare Shift, Ctrl or Win key, or carrying the 0x4 modifier bit, are passed
+    /// through to other apps; every other key is swallowed.
+    /// </summary>
+    public static bool ShouldSwallow(int hotkeyVk, int hotkeyModifiers)
+    {
+        // A zero virtual-key code means no hotkey is set, so nothing is swallowed.
+        if (hotkeyVk == 0)
+            return false;
+
+        if ((hotkeyModifiers & 0x4) != 0)
+            return false;
+
+        return hotkeyVk switch
+        {
+            0x10 or 0xA0 or 0xA1 => false, // Shift, LShift, RShift
+            0x11 or 0xA2 or 0xA3 => false, // Ctrl, LCtrl, RCtrl
+            VK_LWIN or VK_RWIN => false,
+            _ => true
+        };
+    }
+}
