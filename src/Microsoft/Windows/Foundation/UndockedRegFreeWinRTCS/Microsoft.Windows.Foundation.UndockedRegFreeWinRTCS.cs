@@ -8,6 +8,6 @@ internal static class NativeMethods
     /// <summary>
     /// Returns an HRESULT-style int. The caller interprets it.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("Microsoft.WindowsAppRuntime.dll", EntryPoint = "WindowsAppRuntime_EnsureIsLoaded", ExactSpelling = true, CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+    [global::System.Runtime.InteropServices.DllImport("Microsoft.WindowsAppRuntime.dll", EntryPoint = "WindowsAppRuntime_EnsureIsLoaded", ExactSpelling = true, CharSet = global::System.Runtime.InteropServices.CharSet.Unicode)]
     internal static extern int WindowsAppRuntime_EnsureIsLoaded();
 }
