@@ -1,6 +1,7 @@
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS;
+using Velopack;
 
 namespace SelriLio;
 
@@ -13,6 +14,9 @@ public static class Program
     [STAThread]
     private static int Main(string[] args)
     {
+        // Velopack's install, update and uninstall hooks run first and may end the process.
+        VelopackApp.Build().Run();
+
         // A negative HRESULT means the runtime could not be loaded; nothing of WinUI can run without it.
         var hr = NativeMethods.WindowsAppRuntime_EnsureIsLoaded();
         if (hr < 0)
