@@ -198,7 +198,7 @@ public sealed class StreamingChunker
         // The buffer always keeps everything after the cut. It also keeps earlier audio only up to
         // the last 3200 samples, so a forced cut at the full length leaves the final 0.2 s as
         // overlap.
-        var keepFrom = Math.Max(cutAt, _buf.Count - preRollSamples);
+        var keepFrom = Math.Min(cutAt, _buf.Count - preRollSamples);
         var retained = _buf.GetRange(keepFrom, _buf.Count - keepFrom);
         _buf.Clear();
         _buf.AddRange(retained);

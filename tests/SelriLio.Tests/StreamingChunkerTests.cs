@@ -30,7 +30,10 @@ public sealed class StreamingChunkerTests
     public void TryEmitChunk_ForcesACutAtTheMaximumWithoutAPause()
     {
         Assert.Null(Fed("L27950").TryEmitChunk());
-        Assert.Equal(28 * 16000, Fed("L28000").TryEmitChunk()?.Length);
+        var chunker = Fed("L28000");
+        Assert.Equal(28 * 16000, chunker.TryEmitChunk()?.Length);
+        // The next chunk starts with the last 0.2 s of this one as overlap.
+        Assert.Equal(StreamingChunker.PreRollSeconds, chunker.BufferedSeconds);
     }
 
     [Fact]
