@@ -156,7 +156,7 @@ public sealed class WasapiRecorder : IDisposable
                     // aligned to whole frames.
                     const int lookbackMs = 750;
                     var lookbackCapacity = LookbackRingBuffer.FrameAlignedCapacity(
-                        waveFormat.AverageBytesPerSecond, waveFormat.BlockAlign, lookbackMs: lookbackMs);
+                        waveFormat.AverageBytesPerSecond, waveFormat.BlockAlign, milliseconds: lookbackMs);
                     _lookbackBuffer = new LookbackRingBuffer(lookbackCapacity);
                     _capture = capture;
                     _standbyDeviceId = deviceId;

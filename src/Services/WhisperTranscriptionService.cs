@@ -811,7 +811,7 @@ public sealed class WhisperTranscriptionService : IDisposable
             {
                 Log.Information("Downloading Silero VAD model (V5)...");
                 Directory.CreateDirectory(ModelManager.ModelsDirectory);
-                using var src = await WhisperGgmlDownloader.Default.GetGgmlSileroVadModelAsync(SileroVadType.V5, ct);
+                using var src = await WhisperGgmlDownloader.Default.GetGgmlSileroVadModelAsync(SileroVadType.V5_1_2, ct);
                 // The download goes to a temporary file and is moved into place only after the
                 // copy completes. An interrupted download is then never mistaken for the model by
                 // File.Exists.

@@ -1,0 +1,23 @@
+namespace SelriLio.Services;
+
+/// <summary>
+/// Joining rules for text pieces that Whisper decoded on their own: each piece comes back
+/// sentence-cased, so a piece that continues a sentence needs its first word lowered.
+/// </summary>
+public static class ChunkJoiner
+{
+    /// <summary>
+    /// Lowercases the first word when only its first letter is a capital ("Brown fox" gives "brown fox").
+    /// "I", acronyms ("NASA") and mixed-case names ("iPhone", "McDonald") are left as they are.
+    /// </summary>
+    public static string LowercaseSentenceCasedWord(string text)
+    {
+        var end = 0;
+        while (end < text.Length && char.IsLetter(text[end]))
+            end++;
+        var word = text[..end];
+        if (word.Length == 0 || word == "I" || !char.IsUpper(word[0]) || !word[1..].All(char.IsLower))
+            return text;
+        return char.ToLowerInvariant(word[0]) + text[1..];
+    }
+}
