@@ -50,7 +50,7 @@ public sealed class AppProfileManager
         }
     }
 
-    public AppProfile? GetProfile(string appName) => _profiles.GetValueOrDefault(appName);
+    internal AppProfile? GetProfile(string appName) => _profiles.GetValueOrDefault(appName);
 
     /// <summary>The executable of a running process with this name, whose icon stands for the app.</summary>
     public static string? GetProcessIconPath(string appName)

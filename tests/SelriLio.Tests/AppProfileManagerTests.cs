@@ -2,6 +2,7 @@ using SelriLio.Services;
 
 namespace SelriLio.Tests;
 
+[Collection("DataPaths")]
 public sealed class AppProfileManagerTests
 {
     private static AppProfileManager Load(string? json)
