@@ -1,0 +1,61 @@
+using SelriLio.Services;
+
+namespace SelriLio.Tests;
+
+public sealed class TextPipelineTests
+{
+    [Theory]
+    [InlineData("um so the meeting is uh at three", "so the meeting is at three")]
+    [InlineData("Um, so the meeting is, uh, at three, um.", "So the meeting is at three.")]
+    [InlineData("It's late. Uh, erm, see you.", "It's late. See you.")]
+    [InlineData("Uh-oh, the summer sale.", "Uh-oh, the summer sale.")]
+    public void FillerWordsAreRemovedCleanly(string input, string expected) =>
+        Assert.Equal(expected, new FillerWordManager().RemoveFillerWords(input));
+
+    [Fact]
+    public void FillerRemovalCanBeTurnedOff() =>
+        Assert.Equal("um hi", new FillerWordManager { IsEnabled = false }.RemoveFillerWords("um hi"));
+
+    [Theory]
+    [InlineData("Period.", ".")]
+    [InlineData(" new line", "\n")]
+    [InlineData("New paragraph!", "\n\n")]
+    [InlineData("Question mark", "?")]
+    public void WholeDictatedCommandBecomesItsMark(string input, string expected)
+    {
+        Assert.True(TranscriptionOutputFilter.TryGetWholeVoiceCommand(input, out var command));
+        Assert.Equal(expected, command);
+    }
+
+    [Fact]
+    public void CommandWordInsideASentenceIsNotACommand() =>
+        Assert.False(TranscriptionOutputFilter.TryGetWholeVoiceCommand("The period ended.", out _));
+
+    [Theory]
+    [InlineData("[Music]", "")]
+    [InlineData("♪ la la la ♪ Hello there.", "Hello there.")]
+    [InlineData("(upbeat music) Send it now.", "Send it now.")]
+    [InlineData("Use short, concise sentences. Send the report.", "Send the report.")]
+    [InlineData("Vocabulary: Kubernetes, gRPC.", "")]
+    [InlineData("Kubernetes, gRPC.", "")]
+    [InlineData("Deploy Kubernetes today.", "Deploy Kubernetes today.")]
+    [InlineData("No filler.", "No filler.")]
+    public void FilterDropsReadbackAndMusic(string input, string expected) =>
+        Assert.Equal(expected, TranscriptionOutputFilter.Filter(
+            input, false, null, "Use short, concise sentences. No filler.", ["Kubernetes", "gRPC"]));
+
+    [Fact]
+    public void ShortClipDropsEvenAOneWordPromptFragment() =>
+        Assert.Equal("", TranscriptionOutputFilter.Filter("Sentences.", true, null, "Use short sentences.", null));
+
+    [Theory]
+    [InlineData("Groceries: number one, milk. Number two, eggs.", "Groceries:\n1. Milk.\n2. Eggs.")]
+    [InlineData("number 1 milk number 2 eggs, number 3 bread", "1. Milk\n2. Eggs\n3. Bread")]
+    [InlineData("It is our number one priority.", "It is our number one priority.")]
+    public void SpokenNumberedListBecomesLines(string input, string expected) =>
+        Assert.Equal(expected, TranscriptionOutputFilter.FormatNumberedList(input));
+
+    [Fact]
+    public void DictatedEmojiNamesBecomeEmoji() =>
+        Assert.Equal("Great job 👍 see you 😊", TranscriptionOutputFilter.ApplyEmojiCommands("Great job thumbs up emoji see you smiley face emoji"));
+}
