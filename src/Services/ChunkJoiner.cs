@@ -20,4 +20,26 @@ public static class ChunkJoiner
             return text;
         return char.ToLowerInvariant(word[0]) + text[1..];
     }
+
+    /// <summary>
+    /// Joins decoded chunks with single spaces, skipping empty ones. A chunk after one that does
+    /// not end a sentence continues that sentence, so its first word is lowered.
+    /// </summary>
+    public static string Join(IEnumerable<string> chunks)
+    {
+        var joined = new System.Text.StringBuilder();
+        foreach (var chunk in chunks)
+        {
+            var text = chunk.Trim();
+            if (text.Length == 0) continue;
+            if (joined.Length > 0)
+            {
+                if (joined[^1] is not ('.' or '!' or '?'))
+                    text = LowercaseSentenceCasedWord(text);
+                joined.Append(' ');
+            }
+            joined.Append(text);
+        }
+        return joined.ToString();
+    }
 }
