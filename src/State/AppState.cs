@@ -738,7 +738,7 @@ public sealed partial class AppState : ObservableObject, IDisposable
         CorrectionTracker.Shared.CheckForCorrections();
 
         // Pre-cache focused text for Smart Insert.
-        _ = SmartInsertService.PreCacheContextAsync();
+        SmartInsertService.PreCacheContextAsync();
 
         var filename = $"{Guid.NewGuid()}.wav";
         var filePath = Path.Combine(RecordingsPath, filename);
@@ -908,7 +908,7 @@ public sealed partial class AppState : ObservableObject, IDisposable
                     var count = DictionaryLearningService.CommitSuggestions(toCommit, _dataStore, _pipeline.WordReplacementService);
                     Log.Information("Auto-learned {Count} corrections", count);
                 },
-                onReject: () =>
+                onDismiss: () =>
                 {
                     Log.Debug("Corrections dismissed by user");
                 });
@@ -936,18 +936,18 @@ public sealed partial class AppState : ObservableObject, IDisposable
                 _correctionToast ??= new CorrectionToastWindow();
                 _correctionToast.ShowPrompt(
                     label,
-                    actionLabel: "Keep going",
-                    cancelLabel: "Stop now",
-                    iconGlyph: "\uE720",
-                    accentHex: "#FFB300",
-                    onAction: () => Log.Information("User chose to keep recording at {Minutes:F1} min", elapsed.TotalMinutes),
-                    onCancel: () =>
+                    acceptLabel: "Keep going",
+                    dismissLabel: "Stop now",
+                    glyph: "\uE720",
+                    glyphColorHex: "#FFB300",
+                    onAccept: () => Log.Information("User chose to keep recording at {Minutes:F1} min", elapsed.TotalMinutes),
+                    onDismiss: () =>
                     {
                         Log.Information("User stopped the recording from the limit warning at {Minutes:F1} min", elapsed.TotalMinutes);
                         StopRecording();
                     },
                     onTimeout: () => Log.Information("Limit warning at {Minutes:F1} min went unanswered - still recording", elapsed.TotalMinutes),
-                    toastWidth: 560);
+                    widthDips: 560);
             }
             catch (Exception ex)
             {

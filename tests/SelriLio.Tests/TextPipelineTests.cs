@@ -1,9 +1,38 @@
+using SelriLio.Data;
 using SelriLio.Services;
 
 namespace SelriLio.Tests;
 
+[Collection("DataPaths")]
 public sealed class TextPipelineTests
 {
+    [Fact]
+    public void PipelineDropsFillersAndAppliesTheDictionaryAndShortcuts()
+    {
+        using var store = TestDataRoot.NewDataStore();
+        store.SaveReplacement(new WordReplacement { Original = "cube ernest", Replacement = "Kubernetes" });
+        store.SaveReplacement(new WordReplacement { Original = "insert my email", Replacement = "me@example.com", Source = "shortcut" });
+        var pipeline = new TranscriptionPipeline(store);
+
+        Assert.Equal("so the meeting is at three", pipeline.Process("um so the meeting is uh at three"));
+        Assert.Equal("Deploy Kubernetes, then write to me@example.com.", pipeline.Process("Deploy cube Ernest, then write to Insert my email."));
+        Assert.False(pipeline.LastResultWasVoiceCommand);
+    }
+
+    [Theory]
+    [InlineData("New line.", "\n", true)]
+    [InlineData("Period.", ".", true)]
+    [InlineData("[Music]", "", false)]
+    [InlineData("♪ Thank you for watching ♪", "", false)]
+    [InlineData("Use short, concise sentences.", "", false)]
+    [InlineData("Uh.", "", false)]
+    public void PipelineResolvesCommandsAndDropsWhatWasNotSaid(string raw, string expected, bool command)
+    {
+        var pipeline = new TranscriptionPipeline { TranscriptionPrompt = "Use short, concise sentences." };
+        Assert.Equal(expected, pipeline.Process(raw));
+        Assert.Equal(command, pipeline.LastResultWasVoiceCommand);
+    }
+
     [Theory]
     [InlineData("um so the meeting is uh at three", "so the meeting is at three")]
     [InlineData("Um, so the meeting is, uh, at three, um.", "So the meeting is at three.")]
@@ -32,7 +61,6 @@ public sealed class TextPipelineTests
         Assert.False(TranscriptionOutputFilter.TryGetWholeVoiceCommand("The period ended.", out _));
 
     [Theory]
-    [InlineData("[Music]", "")]
     [InlineData("♪ la la la ♪ Hello there.", "Hello there.")]
     [InlineData("(upbeat music) Send it now.", "Send it now.")]
     [InlineData("Use short, concise sentences. Send the report.", "Send the report.")]
