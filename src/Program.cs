@@ -1,6 +1,7 @@
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS;
+using Serilog;
 using Velopack;
 
 namespace SelriLio;
@@ -21,9 +22,12 @@ public static class Program
         var hr = NativeMethods.WindowsAppRuntime_EnsureIsLoaded();
         if (hr < 0)
         {
-            var message = $"The Windows App SDK runtime could not be loaded (HRESULT 0x{hr:X8}).";
-            App.WriteStartupFailure(message);
-            Console.Error.WriteLine(message);
+            // The data root is not decided yet (App does that), so this one line goes to the temp folder.
+            Log.Logger = new LoggerConfiguration()
+                .WriteTo.File(Path.Combine(Path.GetTempPath(), "selrilio-start.log"))
+                .CreateLogger();
+            Log.Fatal("The Windows App SDK runtime could not be loaded (HRESULT 0x{Hr:X8}); SelriLio cannot start", hr);
+            Log.CloseAndFlush();
             return hr;
         }
 

@@ -67,7 +67,7 @@ public sealed partial class DashboardPage : Page
             // The custom combination is used only when a virtual key is actually set; otherwise
             // the hotkey type's own display name is shown.
             var hkName = hk == HotkeyType.Custom && _appState.HotkeyManager.CustomVkCode != 0
-                ? _appState.HotkeyManager.CustomVkCode.ComboDisplayName(_appState.HotkeyManager.CustomModifiers)
+                ? HotkeyTypeExtensions.ComboDisplayName(_appState.HotkeyManager.CustomVkCode, _appState.HotkeyManager.CustomModifiers)
                 : hk.ToDisplayName();
             TranscriptionText.Text = $"Press {hkName} to start recording...";
         }
@@ -224,7 +224,7 @@ public sealed partial class DashboardPage : Page
     private void UpdateTrialBanner()
     {
         var trial = TrialManager.Shared;
-        var license = LicenseManager.Shared;
+        var license = Services.LicenseManager.Shared;
 
         // EENG-974 diagnostics: log the state the banner is computed from so a field log
         // shows exactly which branch hid it (IsActivated / expired / IsTrialActive).
@@ -552,7 +552,7 @@ public sealed partial class DashboardPage : Page
         // Index 8 is the middle of bars 0 to 16. Distance runs from 0 at the centre to 1 at either
         // end, so edgeMul runs from 1.0 down to 0.4.
         double center = 8.0; // center of 17 bars
-        var level = _appState.AudioMeterLevel;
+        double level = _appState.AudioMeterLevel;
         var state = _appState.CurrentState;
 
         SolidColorBrush waveformColor;

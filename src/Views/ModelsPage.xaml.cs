@@ -97,7 +97,7 @@ public sealed partial class ModelsPage : Page
             var isRetired = !PredefinedModels.IsUserSelectable(m);
             var isUnsupported = !_modelManager.SupportsCurrentLanguage(m);
             var enginePending = m.Engine == ModelEngine.Parakeet
-                && !Parakeet.ParakeetEngine.NativeFilesPresent(null)
+                && !Services.Parakeet.ParakeetEngine.NativeFilesPresent(null)
                 ? "The Parakeet engine is not installed with this build of the app."
                 : null;
             // Unsupported language blocks selection only for downloaded models; a model not yet on

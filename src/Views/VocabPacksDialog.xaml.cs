@@ -47,7 +47,7 @@ public sealed partial class VocabPacksDialog : ContentDialog
         foreach (var preset in DictionaryPresets.All)
         {
             // Originals this preset would contribute, merged into a same-named pack's count.
-            var presetOriginals = preset.Replacements.Select(r => r.From).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var presetOriginals = preset.Replacements.Select(r => r.Heard).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
             // Dictionary is keyed case-insensitively by current culture, so "Medical" pack and
             // "medical" preset land on the same tile; the tile keeps the pack's name, emoji and
