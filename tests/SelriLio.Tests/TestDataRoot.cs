@@ -2,6 +2,9 @@ using System.Runtime.CompilerServices;
 using SelriLio.Data;
 using SelriLio.Services;
 
+// Tests share the data root and the model catalogue, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SelriLio.Tests;
 
 /// <summary>
