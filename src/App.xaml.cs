@@ -27,6 +27,8 @@ public sealed partial class App : Application
     private UpdateService? _updateService;
     private MiniRecorderWindow? _miniRecorder;
     private TrayIconWithContextMenu? _trayIcon;
+    private System.Drawing.Icon? _trayIconImage; // kept: the tray uses its handle, which its finalizer would free
+    private string? _offeredUpdateVersion;
     private PopupMenuItem? _restartToUpdateItem;
     private Timer? _purgeTimer;
     private bool _exiting;
@@ -64,7 +66,7 @@ public sealed partial class App : Application
 
         AppState = CreateAppState(dataStore, settings);
         AppState.Initialize();
-        _purgeTimer = new Timer(_ => dataStore.PurgeOldTranscriptions(settings.RetentionDays), null, TimeSpan.Zero, HistoryRetention.AutoPurgeInterval);
+        _purgeTimer = new Timer(_ => PurgeOldTranscriptions(dataStore, settings), null, TimeSpan.Zero, HistoryRetention.AutoPurgeInterval);
 
         var updateService = _updateService = new UpdateService();
         // Raised on the thread that ran the check.
@@ -76,6 +78,19 @@ public sealed partial class App : Application
         CreateTrayIcon();
         if (settings.MiniRecorderEnabled)
             ShowMiniRecorder();
+    }
+
+    /// <summary>Runs on a timer thread, where an exception would end the program.</summary>
+    private static void PurgeOldTranscriptions(DataStore dataStore, SettingsService settings)
+    {
+        try
+        {
+            dataStore.PurgeOldTranscriptions(settings.RetentionDays);
+        }
+        catch (Exception ex)
+        {
+            Log.Warning(ex, "Retention purge failed; it runs again at the next interval");
+        }
     }
 
     /// <summary>Creates the services and hands each its saved setting, so what Settings shows is what is in force.</summary>
@@ -247,13 +262,13 @@ public sealed partial class App : Application
 
     private void CreateTrayIcon()
     {
-        _restartToUpdateItem = new PopupMenuItem("Restart to update", (_, _) => _dispatcherQueue.TryEnqueue(() => _updateService?.ApplyAndRestart()))
+        _restartToUpdateItem = new PopupMenuItem("Restart to update", (_, _) => _dispatcherQueue.TryEnqueue(RestartToUpdate))
         {
             Visible = false,
         };
         _trayIcon = new TrayIconWithContextMenu
         {
-            Icon = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath!)!.Handle,
+            Icon = (_trayIconImage = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath!)!).Handle,
             ToolTip = "SelriLio",
             ContextMenu = new PopupMenu
             {
@@ -286,18 +301,38 @@ public sealed partial class App : Application
 
     /// <summary>
     /// Restart now applies the update; later (or no window to ask in) applies it silently when the program
-    /// exits, and the tray menu offers the restart meanwhile.
+    /// exits, and the tray menu offers the restart meanwhile. The periodic checks raise this again for the
+    /// same version, which is offered once.
     /// </summary>
     private async void OnUpdateReady(string version)
     {
-        _restartToUpdateItem!.Visible = true;
-        if (MainWindow?.AppWindow.IsVisible == true
-            && await ShowUpdateMessageAsync(new UpdateCheckResult(UpdateCheckOutcome.UpdateReady, version)) == ContentDialogResult.Primary)
-        {
-            _updateService!.ApplyAndRestart();
+        if (version == _offeredUpdateVersion)
             return;
+        _offeredUpdateVersion = version;
+        _restartToUpdateItem!.Visible = true;
+        try
+        {
+            if (MainWindow?.AppWindow.IsVisible == true
+                && await ShowUpdateMessageAsync(new UpdateCheckResult(UpdateCheckOutcome.UpdateReady, version)) == ContentDialogResult.Primary)
+            {
+                RestartToUpdate();
+                return;
+            }
+        }
+        catch (Exception ex)
+        {
+            // Another dialog was open; the update still applies on exit.
+            Log.Warning(ex, "Could not show the update message");
         }
         _updateService!.ScheduleSilentApplyOnExit();
+    }
+
+    private void RestartToUpdate()
+    {
+        ShutDown();
+        _updateService!.ApplyAndRestart();
+        // Reached only when there was no update to apply.
+        Exit();
     }
 
     private async Task<ContentDialogResult> ShowUpdateMessageAsync(UpdateCheckResult result)
@@ -348,6 +383,7 @@ public sealed partial class App : Application
         _exiting = true;
         _purgeTimer?.Dispose();
         _trayIcon?.Dispose();
+        _trayIconImage?.Dispose();
         HideMiniRecorder();
         AppState?.Dispose();
         Log.Information("SelriLio exiting");

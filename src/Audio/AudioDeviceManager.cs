@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using NAudio.CoreAudioApi;
 using NAudio.CoreAudioApi.Interfaces;
 using SelriLio.Models;
@@ -84,8 +85,17 @@ public sealed class AudioDeviceManager : IDisposable
             return null;
         lock (_lock)
         {
-            var device = _enumerator.GetDevice(id);
-            return device.State == DeviceState.Active ? device : null;
+            try
+            {
+                var device = _enumerator.GetDevice(id);
+                return device.State == DeviceState.Active ? device : null;
+            }
+            catch (COMException ex)
+            {
+                // An unplugged device is no longer found.
+                Log.Warning(ex, "Audio device {Id} is not available", id);
+                return null;
+            }
         }
     }
 
@@ -109,7 +119,8 @@ public sealed class AudioDeviceManager : IDisposable
     {
         try
         {
-            return GetCurrentMmDevice()?.AudioEndpointVolume.MasterVolumeLevelScalar ?? 0f;
+            using var device = GetCurrentMmDevice();
+            return device?.AudioEndpointVolume.MasterVolumeLevelScalar ?? 0f;
         }
         catch (Exception ex)
         {
@@ -122,7 +133,7 @@ public sealed class AudioDeviceManager : IDisposable
     {
         try
         {
-            var device = GetCurrentMmDevice();
+            using var device = GetCurrentMmDevice();
             if (device is not null)
                 device.AudioEndpointVolume.MasterVolumeLevelScalar = Math.Clamp(volume, 0f, 1f);
         }

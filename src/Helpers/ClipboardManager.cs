@@ -3,9 +3,8 @@ using System.Runtime.InteropServices;
 namespace SelriLio.Helpers;
 
 /// <summary>
-/// Plain text on the clipboard through Win32, which any thread may use: the WinRT clipboard wants
-/// the UI thread, and pastes run from background work. Another app may hold the clipboard open for
-/// a moment, so opening is retried briefly.
+/// Plain text on the clipboard through Win32, which the paste path and the pages share. Another app
+/// may hold the clipboard open for a moment, so opening is retried briefly.
 /// </summary>
 public static class ClipboardManager
 {
@@ -13,6 +12,20 @@ public static class ClipboardManager
     private const uint GMEM_MOVEABLE = 0x2;
     private const int OpenAttempts = 10;
     private const int OpenRetryMs = 20;
+
+    private static readonly IntPtr HWND_MESSAGE = new(-3);
+
+    /// <summary>
+    /// The clipboard's owner: opened with no window, EmptyClipboard leaves the clipboard without an
+    /// owner and SetClipboardData fails. A message-only window made by the first caller, the UI thread,
+    /// whose loop answers the messages Windows sends the owner.
+    /// </summary>
+    private static readonly Lazy<IntPtr> Owner = new(() =>
+        CreateWindowEx(0, "STATIC", null, 0, 0, 0, 0, 0, HWND_MESSAGE, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero));
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    private static extern IntPtr CreateWindowEx(int exStyle, string className, string? windowName, int style,
+        int x, int y, int width, int height, IntPtr parent, IntPtr menu, IntPtr instance, IntPtr param);
 
     [DllImport("user32.dll", SetLastError = true)]
     private static extern bool OpenClipboard(IntPtr hWndNewOwner);
@@ -106,7 +119,7 @@ public static class ClipboardManager
     {
         for (var attempt = 0; attempt < OpenAttempts; attempt++)
         {
-            if (OpenClipboard(IntPtr.Zero))
+            if (OpenClipboard(Owner.Value))
                 return true;
             Thread.Sleep(OpenRetryMs);
         }

@@ -8,7 +8,7 @@ public static class ChunkJoiner
 {
     /// <summary>
     /// Lowercases the first word when only its first letter is a capital ("Brown fox" gives "brown fox").
-    /// "I", acronyms ("NASA") and mixed-case names ("iPhone", "McDonald") are left as they are.
+    /// "I", acronyms ("NASA") and mixed-case names ("iPhone", "McDonald", "O'Brien") are left as they are.
     /// </summary>
     public static string LowercaseSentenceCasedWord(string text)
     {
@@ -17,6 +17,9 @@ public static class ChunkJoiner
             end++;
         var word = text[..end];
         if (word.Length == 0 || word == "I" || !char.IsUpper(word[0]) || !word[1..].All(char.IsLower))
+            return text;
+        // A capital after an apostrophe continues a name: "O'Brien".
+        if (end + 1 < text.Length && text[end] is '\'' or '’' && char.IsUpper(text[end + 1]))
             return text;
         return char.ToLowerInvariant(word[0]) + text[1..];
     }

@@ -40,8 +40,21 @@ public sealed class CorrectionTracker
         _dataStore = dataStore;
     }
 
-    /// <summary>Reads the focused field before the paste; a field without readable text is not tracked.</summary>
+    /// <summary>How long the paste waits for the field to be read; a slower field is not tracked.</summary>
+    private static readonly TimeSpan CaptureTimeout = TimeSpan.FromMilliseconds(300);
+
+    /// <summary>
+    /// Reads the focused field before the paste; a field without readable text is not tracked. The read
+    /// calls into the focused app, so it runs off the caller's (UI) thread: a hung app, or this app's own
+    /// window, cannot stall the paste.
+    /// </summary>
     public void CaptureFocusedElement()
+    {
+        var read = Task.Run(ReadFocusedField);
+        _capturedField = read.Wait(CaptureTimeout) ? read.Result : null;
+    }
+
+    private static Field? ReadFocusedField()
     {
         IUIAutomation? uia = null;
         Field? field = null;
@@ -61,7 +74,7 @@ public sealed class CorrectionTracker
         {
             Release(uia);
         }
-        _capturedField = field;
+        return field;
     }
 
     /// <summary>Starts the edit window for text just pasted into the captured field.</summary>

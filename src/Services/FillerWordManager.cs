@@ -30,8 +30,9 @@ public sealed partial class FillerWordManager
 
     /// <summary>
     /// Whole words only, never part of a hyphenated or quoted word ("uh-oh" stays). "mm" is left
-    /// out because it is also millimetres.
+    /// out because it is also millimetres, and "er" counts only before a comma or an ellipsis, as
+    /// "err" is also a verb.
     /// </summary>
-    [GeneratedRegex(@",?[ \t]*(?<![\w'’-])(?<filler>u+m+|u+h+m*|e+r+m*|a+h+|h+m+)(?![\w'’-])(?:,|\.\.\.|…)?", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@",?[ \t]*(?<![\w'’-])(?<filler>u+m+|u+h+m*|e+r+m+|e+r+(?=,|\.\.\.|…)|a+h+|h+m+)(?![\w'’-])(?:,|\.\.\.|…)?", RegexOptions.IgnoreCase)]
     private static partial Regex FillerRegex();
 }

@@ -92,10 +92,15 @@ public sealed class GlobalHotkeyManager : IDisposable
     /// <summary>The recording hotkey pressed and not yet released; its repeats are not new presses.</summary>
     private volatile int _heldVk;
     private volatile bool _heldSwallowed;
+    /// <summary>When the held key last went down or repeated (Environment.TickCount64).</summary>
+    private long _heldLastDownTick;
+    /// <summary>A held key repeats within the longest keyboard delay Windows offers (1 s); silence past it means released.</summary>
+    private const int HeldRepeatSilenceMs = 1100;
     private bool _releaseStops;
     private volatile bool _handsFree;
     /// <summary>The shortcut key pressed and not yet released, so holding it does not fire again.</summary>
     private int _shortcutVk;
+    private bool _shortcutSwallowed;
     private volatile bool _capturing;
     private long _middleDownTick;
 
@@ -214,12 +219,15 @@ public sealed class GlobalHotkeyManager : IDisposable
 
     /// <summary>
     /// Whether the key that started the recording is still down. A key the hook swallows never
-    /// reaches the system's key state, so for it the hook's own record is the answer.
+    /// reaches the system's key state, so for it the hook's own record is the answer: its repeats
+    /// keep coming while it is held, so a lost release shows as their silence.
     /// </summary>
     public bool IsHotkeyPhysicallyHeld()
     {
         var vk = _heldVk;
-        return vk != 0 && (_heldSwallowed || Win32.IsKeyDown(vk));
+        return vk != 0 && (_heldSwallowed
+            ? Environment.TickCount64 - Interlocked.Read(ref _heldLastDownTick) < HeldRepeatSilenceMs
+            : Win32.IsKeyDown(vk));
     }
 
     /// <summary>
@@ -270,13 +278,18 @@ public sealed class GlobalHotkeyManager : IDisposable
                 if (_releaseStops)
                     ToggleRequested?.Invoke(false);
             }
+            else
+            {
+                Interlocked.Exchange(ref _heldLastDownTick, Environment.TickCount64);
+            }
             return _heldSwallowed;
         }
         if (vk == _shortcutVk)
         {
+            // Its repeats and release go where its press went.
             if (!down)
                 _shortcutVk = 0;
-            return false;
+            return _shortcutSwallowed;
         }
         if (!down)
             return false;
@@ -297,6 +310,7 @@ public sealed class GlobalHotkeyManager : IDisposable
         {
             _heldVk = vk;
             _heldSwallowed = HotkeySwallowPolicy.ShouldSwallow(vk, required);
+            Interlocked.Exchange(ref _heldLastDownTick, Environment.TickCount64);
             if (_handsFree)
             {
                 // This press ends the hands-free recording; its release does nothing.
@@ -323,8 +337,9 @@ public sealed class GlobalHotkeyManager : IDisposable
         if (shortcutVk == 0 || vk != shortcutVk || modifiers != shortcutModifiers)
             return false;
         _shortcutVk = vk;
+        _shortcutSwallowed = HotkeySwallowPolicy.ShouldSwallow(vk, modifiers);
         handler?.Invoke();
-        return HotkeySwallowPolicy.ShouldSwallow(vk, modifiers);
+        return _shortcutSwallowed;
     }
 
     /// <summary>

@@ -120,14 +120,17 @@ public static partial class TranscriptionOutputFilter
     private static bool IsVocabularyReadback(string sentence, string[] words, string[]? vocabulary, bool shortClip)
     {
         if (vocabulary is not { Length: > 0 }) return false;
-        if (words[0] == "vocabulary") return true;
+        if (sentence.TrimStart().StartsWith("Vocabulary:", StringComparison.OrdinalIgnoreCase)) return true;
         var items = sentence.Trim().TrimEnd('.', '!', '?').Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
         return items.Length >= (shortClip ? 1 : 2)
             && items.All(item => vocabulary.Contains(item, StringComparer.OrdinalIgnoreCase));
     }
 
-    /// <summary>[Music], (upbeat music), *music playing* and the note signs Whisper writes for songs, with any lyrics between them.</summary>
-    [GeneratedRegex(@"[\[(*][^\])*]*\bmusic\b[^\])*]*[\])*]|[♪♫][^♪♫]*[♪♫]|[♪♫]", RegexOptions.IgnoreCase)]
+    /// <summary>
+    /// [Music], (upbeat music), *music playing* (a tag of a few words at most, so "(mostly for music)"
+    /// stays) and the note signs Whisper writes for songs, with any lyrics between them.
+    /// </summary>
+    [GeneratedRegex(@"\s*(?:[\[(*]\s*(?:\w+\s+)?music(?:\s+\w+)?\s*[\])*]|[♪♫][^♪♫]*[♪♫]|[♪♫])", RegexOptions.IgnoreCase)]
     private static partial Regex MusicRegex();
 
     [GeneratedRegex(@"(?<=[.!?])\s+")]

@@ -27,6 +27,7 @@ public sealed partial class MainPage : Page
     private AppState? _appState;
     private DataStore? _dataStore;
     private SettingsService? _settings;
+    private object? _shownPage;
 
     public MainPage()
     {
@@ -49,7 +50,7 @@ public sealed partial class MainPage : Page
     }
 
     /// <summary>Stops the timers and subscriptions of the page on show, so a replaced MainPage stops working.</summary>
-    public void Teardown() => TeardownPage(ContentFrame.Content);
+    public void Teardown() => TeardownPage(_shownPage);
 
     private void OnNavigationItemInvoked(NavigationView sender, NavigationViewItemInvokedEventArgs args)
     {
@@ -62,15 +63,18 @@ public sealed partial class MainPage : Page
         // Invoking the item of the page on show again does nothing, except from the licence activation
         // page, which has no item of its own.
         var page = Pages[tag];
-        if (ContentFrame.Content?.GetType() == page)
-            return;
-        var previous = ContentFrame.Content;
-        ContentFrame.Navigate(page);
-        TeardownPage(previous);
+        if (ContentFrame.Content?.GetType() != page)
+            ContentFrame.Navigate(page);
     }
 
+    /// <summary>
+    /// Every navigation passes here, the Dashboard's own to the licence activation page too, so the page
+    /// left behind is torn down here.
+    /// </summary>
     private void OnContentNavigated(object sender, NavigationEventArgs e)
     {
+        TeardownPage(_shownPage);
+        _shownPage = e.Content;
         if (_appState is null || _dataStore is null || _settings is null)
             return;
         switch (e.Content)

@@ -38,6 +38,7 @@ public sealed class TextPipelineTests
     [InlineData("Um, so the meeting is, uh, at three, um.", "So the meeting is at three.")]
     [InlineData("It's late. Uh, erm, see you.", "It's late. See you.")]
     [InlineData("Uh-oh, the summer sale.", "Uh-oh, the summer sale.")]
+    [InlineData("To err is human, er, mostly.", "To err is human mostly.")]
     public void FillerWordsAreRemovedCleanly(string input, string expected) =>
         Assert.Equal(expected, new FillerWordManager().RemoveFillerWords(input));
 
@@ -67,6 +68,7 @@ public sealed class TextPipelineTests
     [InlineData("Vocabulary: Kubernetes, gRPC.", "")]
     [InlineData("Kubernetes, gRPC.", "")]
     [InlineData("Deploy Kubernetes today.", "Deploy Kubernetes today.")]
+    [InlineData("Vocabulary homework [Music] is due (mostly for music).", "Vocabulary homework is due (mostly for music).")]
     [InlineData("No filler.", "No filler.")]
     public void FilterDropsReadbackAndMusic(string input, string expected) =>
         Assert.Equal(expected, TranscriptionOutputFilter.Filter(
