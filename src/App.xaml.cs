@@ -6,6 +6,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using SelriLio.Audio;
 using SelriLio.Data;
+using SelriLio.Models;
 using SelriLio.Services;
 using SelriLio.State;
 using SelriLio.Views;
@@ -145,8 +146,9 @@ public sealed partial class App : Application
             PerfAutoTuneEnabled = settings.PerfAutoTuneEnabled,
             StreamingTranscriptionEnabled = settings.StreamingTranscriptionEnabled,
         };
-        modelManager.SelectModel(settings.SelectedModelName);
         modelManager.SelectedModelChanged += name => settings.SelectedModelName = name;
+        // A retired or unknown saved model gives way to its replacement, which the handler above saves.
+        modelManager.SelectModel(PredefinedModels.ResolveReplacementFor(settings.SelectedModelName) ?? settings.SelectedModelName);
         appState.ModelAutoSwitched += name => settings.SelectedModelName = name;
         appState.SetTranscriptionPrompt(settings.TranscriptionPrompt);
         appState.ApplyRecordingLimits(settings.RecordingWarnMinutes, settings.RecordingMaxMinutes);
@@ -178,7 +180,10 @@ public sealed partial class App : Application
         return appState;
     }
 
-    /// <summary>The root Frame shows onboarding until it is done, then MainPage.</summary>
+    /// <summary>
+    /// With no licence and no trial ever begun, the root Frame shows the licence page first, so the trial
+    /// starts before onboarding's try-it dictation; then onboarding until it is done, then MainPage.
+    /// </summary>
     private void CreateMainWindow(DataStore dataStore, SettingsService settings)
     {
         var window = new SelriLio.MainWindow();
@@ -187,20 +192,36 @@ public sealed partial class App : Application
         window.RootFrame.RequestedTheme = Enum.TryParse<ElementTheme>(settings.AppTheme, out var theme) ? theme : ElementTheme.Default;
         ApplyTitleBarTheme();
 
-        if (settings.HasCompletedOnboarding)
+        var trial = TrialManager.Shared;
+        if (!LicenseManager.Shared.IsActivated && trial.TrialStartDate is null && !trial.TrialExpired)
         {
-            ShowMainPage(window.RootFrame, dataStore, settings);
+            window.RootFrame.Navigate(typeof(LicenseActivationPage));
+            var activation = (LicenseActivationPage)window.RootFrame.Content;
+            activation.Initialize(AppState!, settings);
+            activation.LicenseValidated += () => ShowOnboardingOrMainPage(window.RootFrame, dataStore, settings);
         }
         else
         {
-            window.RootFrame.Navigate(typeof(OnboardingPage));
-            var onboarding = (OnboardingPage)window.RootFrame.Content;
-            onboarding.Initialize(AppState!, settings, dataStore);
-            onboarding.Completed += () => ShowMainPage(window.RootFrame, dataStore, settings);
+            ShowOnboardingOrMainPage(window.RootFrame, dataStore, settings);
         }
 
         if (!_startMinimized)
             window.Activate();
+    }
+
+    private void ShowOnboardingOrMainPage(Frame rootFrame, DataStore dataStore, SettingsService settings)
+    {
+        if (settings.HasCompletedOnboarding)
+        {
+            ShowMainPage(rootFrame, dataStore, settings);
+        }
+        else
+        {
+            rootFrame.Navigate(typeof(OnboardingPage));
+            var onboarding = (OnboardingPage)rootFrame.Content;
+            onboarding.Initialize(AppState!, settings, dataStore);
+            onboarding.Completed += () => ShowMainPage(rootFrame, dataStore, settings);
+        }
     }
 
     private void ShowMainPage(Frame rootFrame, DataStore dataStore, SettingsService settings)

@@ -804,8 +804,16 @@ public sealed class DataStore : IDisposable
     {
         lock (_dbLock)
         {
-            var col = _db.GetCollection("stats");
-            col.Delete(StatsId);
+            // A zeroed record, not none: BootstrapStatsIfNeeded rebuilds a missing one from History at the next start.
+            _db.GetCollection("stats").Upsert(new BsonDocument
+            {
+                ["_id"] = StatsId,
+                ["totalWords"] = 0L,
+                ["totalDuration"] = 0.0,
+                ["totalTranscriptions"] = 0,
+                ["longestSession"] = 0.0,
+                ["trackingStartDate"] = DateTime.Now
+            });
             Log.Information("Cumulative stats reset");
         }
     }

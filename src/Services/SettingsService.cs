@@ -294,8 +294,8 @@ public sealed class SettingsService
     // not move with the install/update directory).
     public string? CustomSoundStartPath
     {
-        // Only the getter rebases; the setter stores the value as given, and Save writes that
-        // stored value.
+        // The getter and the loader's check rebase; the setter stores the value as given, and Save
+        // writes that stored value.
         get => DataPaths.Rebase(_data.CustomSoundStartPath);
         set { _data.CustomSoundStartPath = value; Save(); }
     }
@@ -492,9 +492,9 @@ public sealed class SettingsService
         // Validate custom sound paths: if files were deleted or the path was
         // tampered to point somewhere unexpected (wrong extension, giant file),
         // clear the reference.
-        data.CustomSoundStartPath  = ValidateCustomSoundPath(data.CustomSoundStartPath, nameof(data.CustomSoundStartPath));
-        data.CustomSoundStopPath   = ValidateCustomSoundPath(data.CustomSoundStopPath, nameof(data.CustomSoundStopPath));
-        data.CustomSoundCancelPath = ValidateCustomSoundPath(data.CustomSoundCancelPath, nameof(data.CustomSoundCancelPath));
+        data.CustomSoundStartPath  = ValidateCustomSoundPath(DataPaths.Rebase(data.CustomSoundStartPath), nameof(data.CustomSoundStartPath));
+        data.CustomSoundStopPath   = ValidateCustomSoundPath(DataPaths.Rebase(data.CustomSoundStopPath), nameof(data.CustomSoundStopPath));
+        data.CustomSoundCancelPath = ValidateCustomSoundPath(DataPaths.Rebase(data.CustomSoundCancelPath), nameof(data.CustomSoundCancelPath));
     }
 
     private static string? ValidateCustomSoundPath(string? path, string fieldName)

@@ -14,16 +14,17 @@ namespace SelriLio.Services;
 /// </summary>
 public sealed class TrialManager
 {
+    private static readonly string TrialDir = AppState.AppDataPath;
+    private static readonly string TrialFile = Path.Combine(TrialDir, "trial.dat");
+    private static readonly string LastSeenFile = Path.Combine(TrialDir, "trial-seen.dat");
+    private static readonly string SentinelFile = Path.Combine(TrialDir, "trial-started.dat");
+
     /// <summary>
     /// Built once per process; the constructor loads the trial state from disk, so Initialize must
     /// run before BeginTrialIfNeeded for the settings flag to count.
     /// </summary>
     public static readonly TrialManager Shared = new();
 
-    private static readonly string TrialDir = AppState.AppDataPath;
-    private static readonly string TrialFile = Path.Combine(TrialDir, "trial.dat");
-    private static readonly string LastSeenFile = Path.Combine(TrialDir, "trial-seen.dat");
-    private static readonly string SentinelFile = Path.Combine(TrialDir, "trial-started.dat");
     private const int TrialDays = 14;
 
     // The registry sentinel lives outside the app data folder, so clearing that

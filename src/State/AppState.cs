@@ -1170,6 +1170,7 @@ public sealed partial class AppState : ObservableObject, IDisposable
                 {
                     LastError = "No model loaded. Download a model first.";
                     Log.Warning("Transcription skipped: no model loaded");
+                    _mediaController?.ResumeAllInBackground();
                     CurrentState = RecordingState.Idle;
                     return;
                 }

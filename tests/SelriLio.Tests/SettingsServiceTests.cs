@@ -21,4 +21,18 @@ public sealed class SettingsServiceTests
         settings.RetentionDays = 7;
         Assert.Equal(7, new SettingsService().RetentionDays);
     }
+
+    [Fact]
+    public void ACustomSoundSavedUnderTheLegacyRootIsKeptAtItsPlaceUnderTheActiveRoot()
+    {
+        DataPaths.Active = TestDataRoot.Root;
+        var moved = Path.Combine(TestDataRoot.Root, "CustomSounds", "start.wav");
+        Directory.CreateDirectory(Path.GetDirectoryName(moved)!);
+        File.WriteAllText(moved, "");
+        var saved = Path.Combine(DataPaths.LegacyDataRoot, "CustomSounds", "start.wav");
+        File.WriteAllText(Path.Combine(TestDataRoot.Root, "settings.json"),
+            System.Text.Json.JsonSerializer.Serialize(new { customSoundStartPath = saved }));
+
+        Assert.Equal(moved, new SettingsService().CustomSoundStartPath);
+    }
 }

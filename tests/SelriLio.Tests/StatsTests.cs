@@ -29,13 +29,15 @@ public sealed class StatsTests
     }
 
     [Fact]
-    public void ResetClearsTheStatsAndRebuildRecountsThemFromHistory()
+    public void ResetClearsTheStatsForGoodAndRebuildRecountsThemFromHistory()
     {
         using var store = TestDataRoot.NewDataStore();
         store.SaveTranscription(new TranscriptionRecord { Text = "a", WordCount = 10, DurationSeconds = 5 });
         store.SaveTranscription(new TranscriptionRecord { Text = "b", WordCount = 20, DurationSeconds = 8 });
 
         store.ResetStats();
+        // The start-up bootstrap must not bring the reset totals back from History.
+        store.BootstrapStatsIfNeeded();
         Assert.Equal(0, store.GetCumulativeStats().TotalTranscriptions);
 
         store.RebuildCumulativeStats();
