@@ -314,10 +314,22 @@ public sealed partial class App : Application
     private async Task CheckForUpdatesAsync()
     {
         ShowMainWindow();
+        var offeredBefore = _offeredUpdateVersion;
         var result = await _updateService!.CheckForUpdatesAsync(userInitiated: true);
-        // A downloaded update is presented by OnUpdateReady, which the check raises.
-        if (result.Outcome != UpdateCheckOutcome.UpdateReady)
-            await ShowUpdateMessageAsync(result);
+        // A newly downloaded update is presented by OnUpdateReady, which the check raises; one offered
+        // before (and put off with Later) is presented here again.
+        if (result.Outcome == UpdateCheckOutcome.UpdateReady && result.Version != offeredBefore)
+            return;
+        try
+        {
+            if (await ShowUpdateMessageAsync(result) == ContentDialogResult.Primary)
+                RestartToUpdate();
+        }
+        catch (Exception ex)
+        {
+            // Another dialog was open.
+            Log.Warning(ex, "Could not show the update message");
+        }
     }
 
     /// <summary>

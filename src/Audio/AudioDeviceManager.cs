@@ -15,13 +15,16 @@ public sealed class AudioDeviceManager : IDisposable
 {
     private readonly object _lock = new();
     private readonly NotificationClient _notificationClient;
-    private MMDeviceEnumerator _enumerator;
+    // Only for the change notifications: it is created on the UI thread, and the device objects cannot be
+    // called from another thread, so every other call makes its own enumerator on the thread it runs on.
+    private readonly MMDeviceEnumerator _enumerator;
     private string? _preferredId;
 
     public AudioDeviceManager()
     {
         _notificationClient = new NotificationClient(this);
-        _enumerator = CreateEnumerator();
+        _enumerator = new MMDeviceEnumerator();
+        _enumerator.RegisterEndpointNotificationCallback(_notificationClient);
         RefreshDevices();
     }
 
@@ -39,12 +42,19 @@ public sealed class AudioDeviceManager : IDisposable
         AudioDevice? switchedTo;
         lock (_lock)
         {
-            var defaultId = _enumerator.HasDefaultAudioEndpoint(DataFlow.Capture, Role.Console)
-                ? _enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Console).ID
-                : null;
-            var devices = _enumerator.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active)
-                .Select(d => new AudioDevice { Id = d.ID, Name = d.FriendlyName, IsDefault = d.ID == defaultId, IsActive = true })
-                .ToList();
+            using var enumerator = new MMDeviceEnumerator();
+            string? defaultId = null;
+            if (enumerator.HasDefaultAudioEndpoint(DataFlow.Capture, Role.Console))
+            {
+                using var defaultDevice = enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Console);
+                defaultId = defaultDevice.ID;
+            }
+            var devices = new List<AudioDevice>();
+            foreach (var device in enumerator.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active))
+            {
+                using (device)
+                    devices.Add(new AudioDevice { Id = device.ID, Name = device.FriendlyName, IsDefault = device.ID == defaultId, IsActive = true });
+            }
             AvailableDevices = devices;
             var next = devices.FirstOrDefault(d => d.Id == _preferredId)
                 ?? devices.FirstOrDefault(d => d.IsDefault)
@@ -83,36 +93,29 @@ public sealed class AudioDeviceManager : IDisposable
         var id = CurrentDevice?.Id;
         if (id is null)
             return null;
-        lock (_lock)
+        try
         {
-            try
-            {
-                var device = _enumerator.GetDevice(id);
-                return device.State == DeviceState.Active ? device : null;
-            }
-            catch (COMException ex)
-            {
-                // An unplugged device is no longer found.
-                Log.Warning(ex, "Audio device {Id} is not available", id);
-                return null;
-            }
+            using var enumerator = new MMDeviceEnumerator();
+            var device = enumerator.GetDevice(id);
+            if (device.State == DeviceState.Active)
+                return device;
+            device.Dispose();
+            return null;
+        }
+        catch (COMException ex)
+        {
+            // An unplugged device is no longer found.
+            Log.Warning(ex, "Audio device {Id} is not available", id);
+            return null;
         }
     }
 
     /// <summary>
-    /// Drops every endpoint object this process holds and starts over with a new enumerator, for a
-    /// device that keeps failing; the recorder tears its capture down first and re-arms after.
+    /// Starts over with a new enumerator and fresh endpoint objects, for a device that keeps failing; the
+    /// recorder tears its capture down first and re-arms after. No endpoint object outlives the call that
+    /// made it, so there is nothing else to drop.
     /// </summary>
-    public void HardReset()
-    {
-        lock (_lock)
-        {
-            _enumerator.UnregisterEndpointNotificationCallback(_notificationClient);
-            _enumerator.Dispose();
-            _enumerator = CreateEnumerator();
-        }
-        RefreshDevices();
-    }
+    public void HardReset() => RefreshDevices();
 
     /// <summary>The microphone's level, 0 to 1; 0 when it cannot be read.</summary>
     public float GetInputVolume()
@@ -141,13 +144,6 @@ public sealed class AudioDeviceManager : IDisposable
         {
             Log.Warning(ex, "Could not set the microphone level");
         }
-    }
-
-    private MMDeviceEnumerator CreateEnumerator()
-    {
-        var enumerator = new MMDeviceEnumerator();
-        enumerator.RegisterEndpointNotificationCallback(_notificationClient);
-        return enumerator;
     }
 
     /// <summary>Windows calls the notifications on its own thread and they must not block, so the refresh runs elsewhere.</summary>

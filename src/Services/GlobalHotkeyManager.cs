@@ -299,9 +299,19 @@ public sealed class GlobalHotkeyManager : IDisposable
         if (_capturing)
             return OnCaptureKey(vk, modifiers);
 
-        // Escape still reaches the app in front, and may also be part of a shortcut.
+        // Escape still reaches the app in front, and may also be part of a shortcut. While the recording
+        // hotkey is held it is swallowed with its release, as a shortcut key is, so that Windows does not
+        // also get Ctrl+Esc (the Start menu) from Right Ctrl and Escape.
         if (vk == KeyCapturePolicy.VK_ESCAPE)
+        {
             EscapePressed?.Invoke(Win32.ForegroundProcessId() == Environment.ProcessId);
+            if (_heldVk != 0)
+            {
+                _shortcutVk = vk;
+                _shortcutSwallowed = true;
+                return true;
+            }
+        }
 
         int? hotkeyModifiers = vk == PrimaryVk && vk != 0
             ? (PrimaryHotkey == HotkeyType.Custom ? CustomModifiers : 0)

@@ -2,7 +2,8 @@
 // not served here) would write for SmartInsertService. The interfaces are the real UIAutomationClient.h
 // COM interfaces with their real IIDs and vtable order; only the methods SmartInsertService calls are
 // usable, the earlier slots are kept as parameterless placeholders so each called method sits in its
-// real slot. BSTR results come back as string. It does the real work on Windows; the CUIAutomation
+// real slot. BSTR results come back as string; the element's name and class name, which may be a null
+// BSTR, are read through the extension below. It does the real work on Windows; the CUIAutomation
 // object is created by SmartInsertService from its CLSID.
 
 using System.Runtime.InteropServices;
@@ -60,14 +61,30 @@ public interface IUIAutomationElement
     void get_CurrentProcessId();
     int CurrentControlType { get; }
     void get_CurrentLocalizedControlType();
-    string CurrentName { [return: MarshalAs(UnmanagedType.BStr)] get; }
+    [return: MarshalAs(UnmanagedType.BStr)]
+    string? get_CurrentName();
     void get_CurrentAcceleratorKey();
     void get_CurrentAccessKey();
     void get_CurrentHasKeyboardFocus();
     void get_CurrentIsKeyboardFocusable();
     void get_CurrentIsEnabled();
     void get_CurrentAutomationId();
-    string CurrentClassName { [return: MarshalAs(UnmanagedType.BStr)] get; }
+    [return: MarshalAs(UnmanagedType.BStr)]
+    string? get_CurrentClassName();
+}
+
+/// <summary>
+/// The generated interop returns these as a BSTR, whose ToString gives a null string without throwing,
+/// and SmartInsertService calls ToString on them; an element with no name or class name reads as "".
+/// </summary>
+public static class UIAutomationElementExtensions
+{
+    extension(IUIAutomationElement element)
+    {
+        public string CurrentName => element.get_CurrentName() ?? "";
+
+        public string CurrentClassName => element.get_CurrentClassName() ?? "";
+    }
 }
 
 [ComImport, Guid("32EBA289-3583-42C9-9C59-3B6D9A1E9B6A"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
