@@ -197,7 +197,17 @@ public sealed partial class Recorder : ObservableObject, IDisposable
                 // Set before stopping so RecordingStopped handlers can already read why the
                 // recording ended.
                 LastLimitStopReason = decision.Reason;
-                StopRecording();
+                // A failed stop is caught here, as it would otherwise end the process from the
+                // timer thread, and no stop is then reported.
+                try
+                {
+                    StopRecording();
+                }
+                catch (Exception ex)
+                {
+                    Log.Warning(ex, "Recorder: limit stop failed");
+                    break;
+                }
                 try
                 {
                     RecordingLimitReached?.Invoke(decision.Reason, elapsed);

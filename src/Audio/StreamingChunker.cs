@@ -143,17 +143,21 @@ public sealed class StreamingChunker
         var postRoll = (int)(postRollSeconds * SampleRate);
         if (postRoll > 0 && postRoll < _buf.Count)
         {
-            // FIRST silence point (two quiet windows) within one post-roll of the end, so the
-            // keep-window straddles a real pause — not a brief quiet dip mid-word.
+            // FIRST silence point (two quiet windows) after the last speech within one post-roll
+            // of the end, so the keep-window straddles a real pause — not a brief quiet dip
+            // mid-word, and no word said after a brief pause is dropped.
             for (var i = _buf.Count - postRoll; i + 2 * WindowSamples <= _buf.Count; i += WindowSamples)
             {
-                if (WindowRms(i, WindowSamples) <= SilenceRmsThreshold &&
-                    WindowRms(i + WindowSamples, WindowSamples) <= SilenceRmsThreshold)
+                if (WindowRms(i, WindowSamples) > SilenceRmsThreshold ||
+                    WindowRms(i + WindowSamples, WindowSamples) > SilenceRmsThreshold)
+                {
+                    cutAt = _buf.Count;
+                }
+                else if (cutAt == _buf.Count)
                 {
                     // The cut lands after the first quiet window, so one 50 ms window of silence
                     // remains at the end.
                     cutAt = i + WindowSamples;
-                    break;
                 }
             }
         }
@@ -195,10 +199,9 @@ public sealed class StreamingChunker
 
         // Next buffer starts at the overlap boundary: PreRollSeconds of audio before cutAt.
         var preRollSamples = (int)(PreRollSeconds * SampleRate);
-        // The buffer always keeps everything after the cut. It also keeps earlier audio only up to
-        // the last 3200 samples, so a forced cut at the full length leaves the final 0.2 s as
-        // overlap.
-        var keepFrom = Math.Min(cutAt, _buf.Count - preRollSamples);
+        // The buffer keeps everything after the cut plus the 3200 samples before it, so a forced
+        // cut at the full length leaves the final 0.2 s as overlap.
+        var keepFrom = Math.Max(0, cutAt - preRollSamples);
         var retained = _buf.GetRange(keepFrom, _buf.Count - keepFrom);
         _buf.Clear();
         _buf.AddRange(retained);

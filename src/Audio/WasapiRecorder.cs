@@ -42,6 +42,11 @@ public sealed class WasapiRecorder : IDisposable
     /// exchange it to 1 before raising RecordingStopped.
     /// </summary>
     private int _recordingStoppedFired; // 0/1 via Interlocked — single RecordingStopped per recording
+    /// <summary>
+    /// Set when a buffer could not be written, so the stop hands on no path instead of a truncated
+    /// file.
+    /// </summary>
+    private volatile bool _writeFailed;
     private DateTime _recordingStartUtc;
     public event Action<double, double>? CaptureCompleted;
     public event Action<Exception>? CaptureFailed;
@@ -258,6 +263,7 @@ public sealed class WasapiRecorder : IDisposable
         // A press must always be able to become a recording — including while a standby start is still opening.
         AbandonPendingStandbyStart();
         _outputPath = outputPath;
+        _writeFailed = false;
         Interlocked.Exchange(ref _recordingStoppedFired, 0); // arms exactly-once RecordingStopped for this recording
         _recordingStartUtc = DateTime.UtcNow;
 
@@ -267,9 +273,8 @@ public sealed class WasapiRecorder : IDisposable
         if (_inStandby && _capture != null)
         {
             var selectedId = TryGetDeviceId(device);
-            // A null id on either side counts as a match, so the standby capture is adopted.
-            if (selectedId != null && _standbyDeviceId != null &&
-                !string.Equals(selectedId, _standbyDeviceId, StringComparison.OrdinalIgnoreCase))
+            // A null id stands for the system default, which matches only a standby on the default.
+            if (!string.Equals(selectedId, _standbyDeviceId, StringComparison.OrdinalIgnoreCase))
             {
                 Log.Information("Standby capture is not on the selected microphone - recording directly from the selected one (no lookback this time)");
                 _inStandby = false;
@@ -420,6 +425,7 @@ public sealed class WasapiRecorder : IDisposable
                     catch (Exception ex)
                     {
                         Log.Error(ex, "Error writing audio data");
+                        _writeFailed = true;
                     }
                 }
             }
@@ -571,7 +577,7 @@ public sealed class WasapiRecorder : IDisposable
         {
             if (sender != _capture) return;
 
-            path = _outputPath;
+            path = _writeFailed ? null : _outputPath;
             _isRecording = false;
             seconds = (DateTime.UtcNow - _recordingStartUtc).TotalSeconds;
 

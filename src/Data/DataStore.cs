@@ -132,11 +132,12 @@ public sealed class DataStore : IDisposable
         if (isEncrypted)
         {
             // Already encrypted — open normally
+            LiteDatabase? db = null;
             try
             {
                 // The database handle is created before the read check so a wrong password
                 // surfaces as an exception here and not on the first real query.
-                var db = new LiteDatabase(encConnStr);
+                db = new LiteDatabase(encConnStr);
                 // Verify it can read (ToList triggers actual file access)
                 var _ = db.GetCollectionNames().ToList();
                 Log.Debug("Opened existing encrypted database");
@@ -144,6 +145,8 @@ public sealed class DataStore : IDisposable
             }
             catch (Exception ex)
             {
+                // The failed handle is closed first, so the file can be moved aside.
+                db?.Dispose();
                 // Back up before recreating — never destroy an encrypted DB in place when
                 // the key may have changed (moved support data, DPAPI profile mismatch).
 
@@ -260,12 +263,13 @@ public sealed class DataStore : IDisposable
         }
 
         // Step 6: Open the encrypted DB and verify
+        LiteDatabase? db = null;
         try
         {
             var verifyConnStr = $"Filename={dbPath};" +
                 $"Password={password};" +
                 "Connection=direct";
-            var db = new LiteDatabase(verifyConnStr);
+            db = new LiteDatabase(verifyConnStr);
             var _ = db.GetCollectionNames().ToList(); // Verify it works
 
             // Clean up backup — migration succeeded
@@ -279,6 +283,8 @@ public sealed class DataStore : IDisposable
             Log.Error(ex,
                 "Failed to open post-migration encrypted database - " +
                 "restoring backup");
+            // The failed handle is closed first, so the backup can be moved back over the file.
+            db?.Dispose();
             // If the swapped-in file cannot be opened, the unencrypted backup is moved back over
             // it so the fallback below opens the original plaintext data.
             try { File.Move(backupPath, dbPath, overwrite: true); } catch { /* ignore */ }

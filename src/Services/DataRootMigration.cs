@@ -563,6 +563,15 @@ public static class DataRootMigration
             {
                 moved++;
             }
+            else if (Directory.Exists(entry))
+            {
+                // A folder that can't be renamed, as across volumes, is merged entry by entry.
+                var (subMoved, subKept, subFailed) = Merge(entry, target);
+                moved += subMoved;
+                kept += subKept;
+                failed += subFailed;
+                TryDeleteEmptyDir(entry);
+            }
             else
             {
                 failed++;

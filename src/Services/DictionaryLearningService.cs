@@ -49,6 +49,7 @@ public static class DictionaryLearningService
             .Where(s => s.IsAccepted && !s.AlreadyExists && !existing.Contains(s.OriginalWord.ToLowerInvariant()))
             .ToList();
 
+        var committed = 0;
         foreach (var suggestion in toSave)
         {
             var replacement = new WordReplacement
@@ -57,10 +58,11 @@ public static class DictionaryLearningService
                 Replacement = suggestion.ReplacementWord,
                 Source = "autoLearned"
             };
-            // A failed save is logged and skipped, but it still counts toward the returned total.
+            // A failed save is logged and skipped, and only saved entries are counted.
             try
             {
                 dataStore.SaveReplacement(replacement);
+                committed++;
             }
             catch (Exception ex)
             {
@@ -74,10 +76,10 @@ public static class DictionaryLearningService
         if (toSave.Count > 0)
         {
             wordReplacementService.RefreshCache();
-            Log.Information("DictionaryLearningService: committed {Count} auto-learned replacement(s)", toSave.Count);
+            Log.Information("DictionaryLearningService: committed {Count} auto-learned replacement(s)", committed);
         }
 
-        return toSave.Count;
+        return committed;
     }
 
     private static HashSet<string> FetchExistingOriginals(DataStore dataStore)

@@ -125,9 +125,9 @@ internal static class RepetitionHeuristics
         for (int n = 3; n <= Math.Min(6, words.Length / 2); n++)
         {
             var tail = words.Skip(words.Length - n).Take(n).ToArray();
-            // The match must end before the last 2n words, so the earlier copy never overlaps the
-            // trailing tail.
-            for (int j = 0; j < words.Length - n * 2; j++)
+            // The match must end by the start of the trailing tail, so the earlier copy never
+            // overlaps it.
+            for (int j = 0; j <= words.Length - n * 2; j++)
             {
                 // Only a fragment that repeats the start of a sentence counts.
                 if (j != 0 && !(words[j - 1].Length > 0 && ".!?".Contains(words[j - 1][^1]))) continue;

@@ -22,7 +22,7 @@ public static class SmartInsertService
     private static readonly object _cacheLock = new();
 
     /// <summary>
-    /// Monotonic counter incremented on each PreCacheContextAsync call.
+    /// Monotonic counter incremented on each PreCacheContextAsync and InvalidateCache call.
     /// A background UIA read only commits its result when the generation still
     /// matches at write time, so an older read can't overwrite a newer one.
     /// </summary>
@@ -83,6 +83,7 @@ public static class SmartInsertService
     /// <summary>
     /// Invalidate the cached cursor context. Called when user pastes
     /// during recording, since field content changes past the stale snapshot.
+    /// The generation moves on too, so a read still in flight can't commit it.
     /// </summary>
     public static void InvalidateCache()
     {
@@ -90,6 +91,7 @@ public static class SmartInsertService
         {
             _cacheValid = false;
             _cachedContext = null;
+            _cacheGeneration++;
         }
     }
 
@@ -162,6 +164,11 @@ public static class SmartInsertService
                         {
                             Log.Information("SmartInsert: raw text override - sentence boundary '.'");
                             wasMidSentence = false;
+                        }
+                        else
+                        {
+                            // An abbreviation's period ("Dr.") continues the sentence.
+                            wasMidSentence = true;
                         }
                     }
                     else if (SentenceBoundary.Contains(c))
@@ -423,6 +430,8 @@ public static class SmartInsertService
             try
             {
                 beforeRange = selectionRange.Clone();
+                // Collapse to the selection's start, so a selection's own text is never read.
+                beforeRange.MoveEndpointByRange(TextPatternRangeEndpoint.TextPatternRangeEndpoint_End, beforeRange, TextPatternRangeEndpoint.TextPatternRangeEndpoint_Start);
                 // Move the START endpoint backward to span the chars immediately before the caret.
                 int moved = beforeRange.MoveEndpointByUnit(TextPatternRangeEndpoint.TextPatternRangeEndpoint_Start, TextUnit.TextUnit_Character, -BEFORE_CHARS);
                 // moved == 0 means the caret is at the very start of the field; `before` stays
@@ -454,6 +463,8 @@ public static class SmartInsertService
             try
             {
                 afterRange = selectionRange.Clone();
+                // Collapse to the selection's end, so the text that follows it is read.
+                afterRange.MoveEndpointByRange(TextPatternRangeEndpoint.TextPatternRangeEndpoint_Start, afterRange, TextPatternRangeEndpoint.TextPatternRangeEndpoint_End);
                 // Move END endpoint forward AFTER_CHARS; the range now spans [caret .. caret + after chars).
                 int moved = afterRange.MoveEndpointByUnit(TextPatternRangeEndpoint.TextPatternRangeEndpoint_End, TextUnit.TextUnit_Character, AFTER_CHARS);
                 // moved == 0 means nothing follows the caret; `after` stays null.

@@ -125,6 +125,8 @@ namespace SelriLio.Services
             {
                 _keepAliveTimer?.Dispose();
                 _keepAliveTimer = null;
+                // The output kept playing for the keep-alive now stops after the usual margin.
+                _autoStopTimer?.Change(AutoStopMarginMs, Timeout.Infinite);
             }
         }
 
@@ -198,9 +200,10 @@ namespace SelriLio.Services
                 lock (_playLock)
                 {
                     if (_disposed || _player == null) return;
-                    // Stops the output once the cue and its margin have passed. Clearing the
-                    // buffer drops any leftover silence, so the next cue starts from empty.
-                    if (_player.PlaybackState == PlaybackState.Playing)
+                    // Stops the output once the cue and its margin have passed, unless the
+                    // keep-alive holds it open. Clearing the buffer drops any leftover silence, so
+                    // the next cue starts from empty.
+                    if (_player.PlaybackState == PlaybackState.Playing && _keepAliveTimer == null)
                     {
                         _player.Stop();
                         _buffer?.ClearBuffer();

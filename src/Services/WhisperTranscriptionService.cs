@@ -60,6 +60,8 @@ public sealed class WhisperTranscriptionService : IDisposable
     // Optional VAD - used only to skip long internal silences (see
     // ApplyVadSilenceSkipAsync).
     private WhisperVadProcessor? _vadProcessor;
+    /// <summary>Kept so its native model is released with the processor at Dispose.</summary>
+    private WhisperVadFactory? _vadFactory;
     private bool _vadInitAttempted;
 
     // Shorter clips stay fast without VAD; longer clips get pauses compressed.
@@ -356,11 +358,12 @@ public sealed class WhisperTranscriptionService : IDisposable
     /// </summary>
     private async Task<string> DecodeCoreAsync(float[] samples, bool applyVad, CancellationToken cancellationToken)
     {
-        // This checks the decoded length, not the header: 16,000 × 1,800 s = 28,800,000 samples.
+        // This checks the decoded length, not the header: 16,000 × 3,600 s = 57,600,000 samples.
         // It also catches files whose header probe failed and reported a zero duration.
-        if (samples.Length > 28_800_000) // 30 min @ 16 kHz
+        var maxSamples = (int)(MaxTranscribableDuration.TotalSeconds * 16000); // 60 min @ 16 kHz
+        if (samples.Length > maxSamples)
         {
-            Log.Warning("Audio too long after decode ({Samples} samples > {Max}), skipping", samples.Length, 28_800_000);
+            Log.Warning("Audio too long after decode ({Samples} samples > {Max}), skipping", samples.Length, maxSamples);
             throw new InvalidOperationException("Recording is too long for local transcription.");
         }
 
@@ -821,8 +824,8 @@ public sealed class WhisperTranscriptionService : IDisposable
                 Log.Information("Silero VAD model downloaded ({KB} KB)", new FileInfo(VadModelPath).Length / 1024);
             }
 
-            var vadFactory = WhisperVadFactory.FromPath(VadModelPath);
-            _vadProcessor = vadFactory.CreateBuilder()
+            _vadFactory = WhisperVadFactory.FromPath(VadModelPath);
+            _vadProcessor = _vadFactory.CreateBuilder()
                 .WithUseGpu(false)
                 .WithThreshold(0.5f)
                 .WithMinSpeechDuration(TimeSpan.FromMilliseconds(250))
@@ -955,6 +958,7 @@ public sealed class WhisperTranscriptionService : IDisposable
                         _factory?.Dispose();
                         _parakeet?.Dispose();
                         _vadProcessor?.Dispose();
+                        _vadFactory?.Dispose();
                     }
                     finally
                     {
@@ -979,6 +983,7 @@ public sealed class WhisperTranscriptionService : IDisposable
             _factory?.Dispose();
             _parakeet?.Dispose();
             _vadProcessor?.Dispose();
+            _vadFactory?.Dispose();
         }
         finally
         {

@@ -797,6 +797,7 @@ public sealed partial class AppState : ObservableObject, IDisposable
             CurrentState = RecordingState.Idle;
             CurrentRecordingPath = null;
             RecordingStartTime = null;
+            _soundManager?.StopKeepAlive();
             // Whatever was just paused must not stay paused after a failed start.
             _mediaController?.ResumeAllInBackground();
         }

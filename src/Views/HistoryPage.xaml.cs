@@ -78,12 +78,14 @@ public partial class HistoryPage : Page
             : _allItems.Where(i =>
                 i.Text.Contains(query, StringComparison.OrdinalIgnoreCase)).ToList();
 
+        // Read before the new items clear the selection, whose handler forgets the selected id.
+        var selectedId = _selectedId;
         HistoryList.ItemsSource = filtered;
 
         // Restore selection
-        if (_selectedId != null)
+        if (selectedId != null)
         {
-            var item = filtered.FirstOrDefault(i => i.Id == _selectedId);
+            var item = filtered.FirstOrDefault(i => i.Id == selectedId);
             if (item != null)
                 HistoryList.SelectedItem = item;
             else
@@ -242,13 +244,14 @@ public partial class HistoryPage : Page
     /// <summary>
     /// Raised by NAudio when playback ends on its own or after Stop(), possibly off the UI thread,
     /// so all control and field work is queued to the dispatcher. If StopPlayback already disposed
-    /// and nulled the player, the queued DisposePlayback finds nulls and does nothing.
+    /// the player, or a newer one replaced it, the queued work leaves the current one alone.
     /// </summary>
     private void OnPlaybackStopped(object? sender, StoppedEventArgs e)
     {
         // Dispatch UI updates to the UI thread
         DispatcherQueue.TryEnqueue(() =>
         {
+            if (sender != _waveOut) return;
             ResetPlaybackUI();
             DisposePlayback();
         });

@@ -526,7 +526,8 @@ namespace SelriLio.Views
 
             // Y-axis: aim for ~3-4 labels with nice round numbers
             double[] niceSteps = { 1, 2, 5, 10, 15, 30, 60, 120 };
-            double yStep = 1;
+            // Past 8 hours no nice step fits, so whole hours keep it to 4 lines.
+            double yStep = Math.Ceiling(maxScale / 240) * 60;
             foreach (var step in niceSteps)
             {
                 if (maxScale / step <= 4) { yStep = step; break; }

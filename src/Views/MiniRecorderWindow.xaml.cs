@@ -93,6 +93,8 @@ public sealed partial class MiniRecorderWindow : Window
         // focus in the app being dictated into.
         exStyle |= (WS_EX_TOOLWINDOW | WS_EX_NOACTIVATE | WS_EX_LAYERED);
         SetWindowLong(_hwnd, GWL_EXSTYLE, exStyle);
+        // A layered window shows nothing until its attributes are set; black (0) is the colour key.
+        SetLayeredWindowAttributes(_hwnd, 0, 0, LWA_COLORKEY);
 
         // SWP_FRAMECHANGED makes the style changes above take effect. The size is set in physical
         // pixels (140 x 20) before ApplyPillRegion reads it back.
@@ -150,6 +152,7 @@ public sealed partial class MiniRecorderWindow : Window
         int x = (displayArea.WorkArea.Width - WinWidth) / 2 + displayArea.WorkArea.X;
         int y = displayArea.WorkArea.Y + displayArea.WorkArea.Height - WinHeight - 24;
         SetWindowPos(_hwnd, HWND_TOPMOST, x, y, 0, 0, SWP_NOSIZE | SWP_NOACTIVATE);
+        ApplyPillRegion();
     }
 
     void PositionOnCursorDisplay()

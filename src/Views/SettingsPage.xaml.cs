@@ -535,11 +535,11 @@ public partial class SettingsPage : Page
             }
         }
 
-        // Selecting "en" here raises OnLanguageChanged. That handler saves "en" to settings and to
-        // the transcription service, overwriting the saved language while an English-only model is
-        // selected.
+        // Selecting "en" here raises OnLanguageChanged. The dropdown is locked first, so that
+        // handler gives "en" to the transcription service but keeps the saved language.
         if (isEnglishOnly)
         {
+            LanguageComboBox.IsEnabled = false;
             foreach (ComboBoxItem item in LanguageComboBox.Items)
             {
                 if ((string?)item.Tag == "en")
@@ -548,7 +548,6 @@ public partial class SettingsPage : Page
                     break;
                 }
             }
-            LanguageComboBox.IsEnabled = false;
         }
         else
         {
@@ -557,7 +556,8 @@ public partial class SettingsPage : Page
     }
 
     /// <summary>
-    /// Saves the language and applies it to the transcription service at the same moment.
+    /// Saves the language, unless the dropdown is locked, and applies it to the transcription
+    /// service at the same moment.
     /// </summary>
     private void OnLanguageChanged(object sender, SelectionChangedEventArgs e)
     {
@@ -568,7 +568,9 @@ public partial class SettingsPage : Page
 
         if (LanguageComboBox.SelectedItem is ComboBoxItem item && item.Tag is string lang)
         {
-            _settings.Language = lang;
+            // A dropdown locked to English for an English-only model leaves the saved language.
+            if (LanguageComboBox.IsEnabled)
+                _settings.Language = lang;
             _appState.TranscriptionService.Language = lang;
         }
     }

@@ -113,6 +113,7 @@ public interface IUIAutomationTextRange
     string GetText(int maxLength);
     void Move();
     int MoveEndpointByUnit(TextPatternRangeEndpoint endpoint, TextUnit unit, int count);
+    void MoveEndpointByRange(TextPatternRangeEndpoint srcEndPoint, IUIAutomationTextRange range, TextPatternRangeEndpoint targetEndPoint);
 }
 
 [ComImport, Guid("CE4AE76A-E717-4C98-81EA-47371D028EB6"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]

@@ -37,6 +37,15 @@ public sealed class StreamingChunkerTests
     }
 
     [Fact]
+    public void TryEmitChunk_KeepsThePreRollBeforeAPauseCutAndAllAfterIt()
+    {
+        var chunker = Fed("L12000 Q1000");
+        Assert.Equal(192_000 + 4800, chunker.TryEmitChunk()?.Length);
+        // 0.2 s before the cut plus the 0.7 s of the pause after it.
+        Assert.Equal(0.9, chunker.BufferedSeconds, 6);
+    }
+
+    [Fact]
     public void TryEmitChunk_DropsSilenceInsteadOfEmittingIt()
     {
         var chunker = Fed("Q13000");
@@ -50,7 +59,8 @@ public sealed class StreamingChunkerTests
     [InlineData("L200 Q100", 0.4, 4800)]      // post-roll longer than the buffer
     [InlineData("L1000 Q300", 0.4, 16800)]    // first quiet pair after the speech, one window kept
     [InlineData("L1000 Q1000", 0.4, 26400)]   // the scan starts one post-roll from the end
-    [InlineData("Q700 L300", 0.4, 0)]         // the only speech lies past the cut
+    [InlineData("L1000 Q150 L100 Q150", 0.4, 20800)] // a last word after a brief pause is kept
+    [InlineData("Q700 L300", 0.4, 16000)]     // speech up to the end: no cut before it
     [InlineData("Q1000", 0.0, 0)]
     public void Drain_KeepsPostRollPastTheLastSpeech_AndDropsSilentRemainders(string pattern, double postRoll, int expectedLength) =>
         Assert.Equal(expectedLength, Fed(pattern).Drain(postRoll)?.Length ?? 0);
