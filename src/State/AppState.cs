@@ -1240,14 +1240,14 @@ public sealed partial class AppState : ObservableObject, IDisposable
                 if (text is null)
                 {
                     // Keep the prompt current; unchanged prompts skip the rebuild.
-                    bool h = ComposeAndApplyPrompt();
+                    bool promptChanged = ComposeAndApplyPrompt();
                     // Reload whenever the selected model has diverged from what's in memory, so the decode
                     // never uses the old model while the UI already shows the new one as selected.
-                    var loaded = !string.Equals(_transcriptionService.LoadedModelPath, model.LocalPath, StringComparison.OrdinalIgnoreCase);
+                    var selectionChanged = !string.Equals(_transcriptionService.LoadedModelPath, model.LocalPath, StringComparison.OrdinalIgnoreCase);
 
                     // A reload also picks up a changed prompt, so the separate prompt-only rebuild
                     // runs only when the right model is already loaded.
-                    if (!_transcriptionService.IsModelLoaded || loaded)
+                    if (!_transcriptionService.IsModelLoaded || selectionChanged)
                     {
                         IsLoadingModel = true;
                         try
@@ -1255,17 +1255,17 @@ public sealed partial class AppState : ObservableObject, IDisposable
                             Log.Information(
                                 "Loading whisper model from disk: {Path} (reason: {Reason})",
                                 model.LocalPath,
-                                loaded && _transcriptionService.IsModelLoaded ? $"selection changed from {Path.GetFileName(_transcriptionService.LoadedModelPath) ?? "none"}" : "no model loaded");
+                                selectionChanged && _transcriptionService.IsModelLoaded ? $"selection changed from {Path.GetFileName(_transcriptionService.LoadedModelPath) ?? "none"}" : "no model loaded");
                             await Task.Run(() => _transcriptionService.LoadModelAsync(model.LocalPath!));
                             // New model means new measurements, not the previous model's record.
-                            if (loaded) _perfMonitor.Reset();
+                            if (selectionChanged) _perfMonitor.Reset();
                         }
                         finally
                         {
                             IsLoadingModel = false;
                         }
                     }
-                    else if (h)
+                    else if (promptChanged)
                     {
                         await Task.Run(() => _transcriptionService.LoadModelAsync(model.LocalPath!));
                     }
