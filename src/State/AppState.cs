@@ -1203,8 +1203,8 @@ public sealed partial class AppState : ObservableObject, IDisposable
                 }
 
                 string? text = null;
-                bool streamingBail = false; // true when the streaming session's transcript was used
-                long streamingFinishMs = 0; // whole-file decode time, logged as the key-up wait
+                bool usedStreamingResult = false; // true when the streaming session's transcript was used
+                long wholeFileDecodeMs = 0; // whole-file decode time, logged as the key-up wait
 
                 if (streamingSession is not null)
                 {
@@ -1215,7 +1215,7 @@ public sealed partial class AppState : ObservableObject, IDisposable
                     if (streamedResult is not null)
                     {
                         text = streamedResult.Text;
-                        streamingBail = true;
+                        usedStreamingResult = true;
                         Log.Information(
                             "Perf(stream): {Total}ms decode across {Chunks} chunk(s) for {Sec:F1}s speech (RTF {Rtf:F2}, key-up wait {Wait}ms, model {Model})",
                             streamedResult.TotalInferenceMs, streamedResult.ChunkCount, streamedResult.DecodedAudioSeconds,
@@ -1276,7 +1276,7 @@ public sealed partial class AppState : ObservableObject, IDisposable
                     var sw = System.Diagnostics.Stopwatch.StartNew();
                     text = await Task.Run(() => _transcriptionService.TranscribeAsync(audioPath));
                     sw.Stop();
-                    streamingFinishMs = sw.ElapsedMilliseconds;
+                    wholeFileDecodeMs = sw.ElapsedMilliseconds;
 
                     if (await AbortIfCancelledAsync())
                         return;
@@ -1314,10 +1314,10 @@ public sealed partial class AppState : ObservableObject, IDisposable
                 MaybeWarnDegradedCapture();
 
                 // A streaming result already fed its own sample to the perf monitor above.
-                if (!streamingBail)
+                if (!usedStreamingResult)
                 {
-                    var whisperInferenceMs = _transcriptionService.LastInferenceMs;
-                    _perfMonitor.AddSample(RecordingDuration.TotalSeconds, whisperInferenceMs);
+                    var inferenceMs = _transcriptionService.LastInferenceMs;
+                    _perfMonitor.AddSample(RecordingDuration.TotalSeconds, inferenceMs);
 
                     if (_transcriptionService.LoadedEngine == ModelEngine.Parakeet)
                     {
@@ -1325,9 +1325,9 @@ public sealed partial class AppState : ObservableObject, IDisposable
                         var decodedSeconds = _transcriptionService.LastDecodedAudioSeconds;
                         Log.Information(
                             "Perf(parakeet): {Total}ms decode across {Chunks} chunk(s) for {Sec:F1}s speech (RTF {Rtf:F2}, key-up wait {Wait}ms, model {Model}, backend {Backend})",
-                            whisperInferenceMs, chunkCount, decodedSeconds,
-                            decodedSeconds >= 1.0 ? (whisperInferenceMs / 1000.0) / decodedSeconds : 0,
-                            streamingFinishMs,
+                            inferenceMs, chunkCount, decodedSeconds,
+                            decodedSeconds >= 1.0 ? (inferenceMs / 1000.0) / decodedSeconds : 0,
+                            wholeFileDecodeMs,
                             Path.GetFileNameWithoutExtension(_transcriptionService.LoadedModelPath) ?? "unknown",
                             _transcriptionService.LoadedBackend ?? "unknown");
                     }
@@ -1335,9 +1335,9 @@ public sealed partial class AppState : ObservableObject, IDisposable
                     {
                         Log.Information(
                             "Perf: {Ms}ms inference for {Sec:F1}s speech (RTF {Rtf:F2}, median {Median:F2}, n={N}, model {Model})",
-                            whisperInferenceMs,
+                            inferenceMs,
                             RecordingDuration.TotalSeconds,
-                            RecordingDuration.TotalSeconds >= 1.0 ? (whisperInferenceMs / 1000.0) / RecordingDuration.TotalSeconds : 0,
+                            RecordingDuration.TotalSeconds >= 1.0 ? (inferenceMs / 1000.0) / RecordingDuration.TotalSeconds : 0,
                             _perfMonitor.MedianRtf,
                             _perfMonitor.SampleCount,
                             Path.GetFileNameWithoutExtension(_transcriptionService.LoadedModelPath) ?? "unknown");
