@@ -1356,20 +1356,18 @@ public sealed partial class AppState : ObservableObject, IDisposable
                 TranscriptionRecord? savedRecord = null;
                 if (_dataStore is not null && hasTranscript && !voiceCommand)
                 {
-                    var saveDurationSeconds = RecordingDuration.TotalSeconds;
                     var wordCount = processed.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length;
 
-                    var record = new TranscriptionRecord
+                    savedRecord = new TranscriptionRecord
                     {
                         Text = processed,
                         Timestamp = DateTime.Now,
-                        DurationSeconds = saveDurationSeconds,
+                        DurationSeconds = RecordingDuration.TotalSeconds,
                         AudioFilePath = audioPath,
                         ModelName = model.DisplayName,
                         WordCount = wordCount,
                     };
-                    savedRecord = record;
-                    _dataStore.SaveTranscription(record);
+                    _dataStore.SaveTranscription(savedRecord);
                     Log.Information("Transcription saved to database ({Words} words)", wordCount);
                 }
 
