@@ -96,8 +96,7 @@ public sealed partial class Recorder : ObservableObject, IDisposable
     {
         try
         {
-            var device = _deviceManager.GetCurrentMmDevice();
-            _wasapiRecorder.StartStandby(device);
+            _wasapiRecorder.StartStandby(_deviceManager.GetCurrentMmDevice());
         }
         catch (Exception ex)
         {
