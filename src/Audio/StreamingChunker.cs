@@ -121,10 +121,10 @@ public sealed class StreamingChunker
         // The retained cut keeps 4800 samples (0.3 s) of the silent run. For example, with 10
         // silent windows (8000 samples), the cut lands 3200 samples before the end of the buffer.
         var trailingSamples = _trailingSilentWindows * WindowSamples;
-        var includeTail = (int)(TailPadSeconds * SampleRate);
+        var tailPadSamples = (int)(TailPadSeconds * SampleRate);
         // The clamp holds the cut inside [1, Count] even when the silent run is shorter than the
         // tail pad.
-        var cutAt = Math.Clamp(_buf.Count - trailingSamples + includeTail, 1, _buf.Count);
+        var cutAt = Math.Clamp(_buf.Count - trailingSamples + tailPadSamples, 1, _buf.Count);
         return CutAt(cutAt);
     }
 
