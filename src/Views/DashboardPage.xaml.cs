@@ -138,7 +138,7 @@ public sealed partial class DashboardPage : Page
         _propertyChangedSubscribed = false;
     }
 
-    // MARK: - Parakeet rollout offer (EENG-992)
+    // MARK: - Parakeet rollout offer
 
     private void UpdateParakeetOffer()
     {
@@ -174,7 +174,7 @@ public sealed partial class DashboardPage : Page
         ParakeetOfferButton.IsEnabled = false;
         // The bar cannot be closed while the download or model selection runs; the finally block
         // always restores this, even when an exception is thrown.
-        ParakeetOfferBar.IsClosable = false; // EENG-994: busy state — no escape while a download/select is in flight
+        ParakeetOfferBar.IsClosable = false; // busy state — no escape while a download/select is in flight
         try
         {
             // Progress reports arrive as a fraction from 0 to 1 and are marshalled to the UI
@@ -215,18 +215,18 @@ public sealed partial class DashboardPage : Page
         }
         finally
         {
-            ParakeetOfferBar.IsClosable = true; // EENG-994: restore dismissibility
+            ParakeetOfferBar.IsClosable = true; // restore dismissibility
         }
     }
 
-    // MARK: - Trial Banner (KAN-71)
+    // MARK: - Trial Banner
 
     private void UpdateTrialBanner()
     {
         var trial = TrialManager.Shared;
         var license = Services.LicenseManager.Shared;
 
-        // EENG-974 diagnostics: log the state the banner is computed from so a field log
+        // Diagnostics: log the state the banner is computed from so a field log
         // shows exactly which branch hid it (IsActivated / expired / IsTrialActive).
         Log.Information("Trial banner check: IsActivated={Activated}, IsTrialActive={TrialActive}, DaysRemaining={Days}, TrialExpired={Expired}, TrialStart={Start}",
             license.IsActivated, trial.IsTrialActive, trial.DaysRemaining, trial.TrialExpired, trial.TrialStartDate);
@@ -278,7 +278,7 @@ public sealed partial class DashboardPage : Page
         TotalTimeText.Text = t.TotalHours >= 1 ? $"{(int)t.TotalHours}:{t.Minutes:D2}" : $"{t.Minutes}:{t.Seconds:D2}";
         TotalRecordingsText.Text = stats.TotalTranscriptions.ToString();
 
-        // Story banner (Bugs 16, 17, 18)
+        // Story banner
         if (stats.TotalWords > 0)
         {
             StoryBanner.Visibility = Visibility.Visible;
@@ -301,7 +301,7 @@ public sealed partial class DashboardPage : Page
                 BannerTimeSavedText.Text = "";
             }
 
-            // Speed multiplier (Bug 18)
+            // Speed multiplier
             BannerSpeedText.Text = stats.SpeedMultiplier >= 1.1
                 ? $"{stats.SpeedMultiplier:F1}×"
                 : "";
@@ -312,7 +312,7 @@ public sealed partial class DashboardPage : Page
         }
     }
 
-    // MARK: - State Machine (US-008)
+    // MARK: - State Machine
 
     private async void OnRecordClicked(object sender, RoutedEventArgs e)
     {
