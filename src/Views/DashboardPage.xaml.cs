@@ -79,15 +79,14 @@ public sealed partial class DashboardPage : Page
         // canvas.
         if (_waveformInitialized) return;
 
-        var barCount = 17;
         // With 17 bars of width 4 and spacing 3, the row is 17 × 7 − 3 = 116 wide. With the 300
         // fallback width, the row starts at 150 − 58 = 92.
-        var totalWidth = barCount * (BarWidth + BarSpacing) - BarSpacing;
+        var totalWidth = WaveformBarCount * (BarWidth + BarSpacing) - BarSpacing;
         // The canvas may not have a width yet when this runs, so the start position falls back to
         // an assumed width of 300 and is computed only once.
         var startX = (WaveformCanvas.ActualWidth > 0 ? WaveformCanvas.ActualWidth : 300) / 2 - totalWidth / 2;
 
-        for (int i = 0; i < barCount; i++)
+        for (int i = 0; i < WaveformBarCount; i++)
         {
             var bar = new Rectangle
             {
