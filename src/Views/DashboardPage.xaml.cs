@@ -145,13 +145,12 @@ public sealed partial class DashboardPage : Page
         // against missing values.
         if (_settings == null || _appState == null) { ParakeetOfferBar.IsOpen = false; return; }
 
-        bool show = ParakeetRollout.ShouldOfferToExistingUser(
+        ParakeetOfferBar.IsOpen = ParakeetRollout.ShouldOfferToExistingUser(
             _settings.HasCompletedOnboarding,
             _settings.Language,
             _appState.ModelManager.SelectedModelName,
             _settings.ParakeetOfferDismissed,
             Services.Parakeet.ParakeetEngine.NativeFilesPresent());
-        ParakeetOfferBar.IsOpen = show;
     }
 
     private void OnParakeetOfferClosed(InfoBar sender, InfoBarClosedEventArgs args)
