@@ -251,8 +251,8 @@ public sealed partial class DashboardPage : Page
         else
         {
             // Not activated and no trial started yet.
-            var days2 = trial.DaysRemaining;
-            TrialDaysText.Text = days2 == 1 ? "1 day remaining in trial" : $"{days2} days remaining in trial";
+            var days = trial.DaysRemaining;
+            TrialDaysText.Text = days == 1 ? "1 day remaining in trial" : $"{days} days remaining in trial";
         }
     }
 
