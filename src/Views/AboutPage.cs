@@ -37,9 +37,9 @@ namespace SelriLio.Views
             {
                 // Informational version may carry "+metadata" after the semantic version (e.g.
                 // "1.4.2+abc123" shows as "v1.4.2"); Split always returns at least one element, so
-                // parts2[0] exists even with no '+'.
-                var parts2 = infoVersion.Split('+');
-                VersionText.Text = $"v{parts2[0]}";
+                // parts[0] exists even with no '+'.
+                var parts = infoVersion.Split('+');
+                VersionText.Text = $"v{parts[0]}";
             }
 
             // License
