@@ -773,7 +773,7 @@ public partial class SettingsPage : Page
         }
     }
 
-    private void OnPromptChanged(object sender, RoutedEventArgs e)
+    private void OnPromptLostFocus(object sender, RoutedEventArgs e)
     {
         // Final save on focus loss — trim outer whitespace for cleanliness
         if (_settings is null)
