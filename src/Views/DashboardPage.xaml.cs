@@ -79,15 +79,14 @@ public sealed partial class DashboardPage : Page
         // canvas.
         if (_waveformInitialized) return;
 
-        var barCount = 17;
         // With 17 bars of width 4 and spacing 3, the row is 17 × 7 − 3 = 116 wide. With the 300
         // fallback width, the row starts at 150 − 58 = 92.
-        var totalWidth = barCount * (BarWidth + BarSpacing) - BarSpacing;
+        var totalWidth = WaveformBarCount * (BarWidth + BarSpacing) - BarSpacing;
         // The canvas may not have a width yet when this runs, so the start position falls back to
         // an assumed width of 300 and is computed only once.
         var startX = (WaveformCanvas.ActualWidth > 0 ? WaveformCanvas.ActualWidth : 300) / 2 - totalWidth / 2;
 
-        for (int i = 0; i < barCount; i++)
+        for (int i = 0; i < WaveformBarCount; i++)
         {
             var bar = new Rectangle
             {
@@ -138,7 +137,7 @@ public sealed partial class DashboardPage : Page
         _propertyChangedSubscribed = false;
     }
 
-    // MARK: - Parakeet rollout offer (EENG-992)
+    // MARK: - Parakeet rollout offer
 
     private void UpdateParakeetOffer()
     {
@@ -146,13 +145,12 @@ public sealed partial class DashboardPage : Page
         // against missing values.
         if (_settings == null || _appState == null) { ParakeetOfferBar.IsOpen = false; return; }
 
-        bool show = ParakeetRollout.ShouldOfferToExistingUser(
+        ParakeetOfferBar.IsOpen = ParakeetRollout.ShouldOfferToExistingUser(
             _settings.HasCompletedOnboarding,
             _settings.Language,
             _appState.ModelManager.SelectedModelName,
             _settings.ParakeetOfferDismissed,
             Services.Parakeet.ParakeetEngine.NativeFilesPresent());
-        ParakeetOfferBar.IsOpen = show;
     }
 
     private void OnParakeetOfferClosed(InfoBar sender, InfoBarClosedEventArgs args)
@@ -174,7 +172,7 @@ public sealed partial class DashboardPage : Page
         ParakeetOfferButton.IsEnabled = false;
         // The bar cannot be closed while the download or model selection runs; the finally block
         // always restores this, even when an exception is thrown.
-        ParakeetOfferBar.IsClosable = false; // EENG-994: busy state — no escape while a download/select is in flight
+        ParakeetOfferBar.IsClosable = false; // busy state — no escape while a download/select is in flight
         try
         {
             // Progress reports arrive as a fraction from 0 to 1 and are marshalled to the UI
@@ -215,18 +213,18 @@ public sealed partial class DashboardPage : Page
         }
         finally
         {
-            ParakeetOfferBar.IsClosable = true; // EENG-994: restore dismissibility
+            ParakeetOfferBar.IsClosable = true; // restore dismissibility
         }
     }
 
-    // MARK: - Trial Banner (KAN-71)
+    // MARK: - Trial Banner
 
     private void UpdateTrialBanner()
     {
         var trial = TrialManager.Shared;
         var license = Services.LicenseManager.Shared;
 
-        // EENG-974 diagnostics: log the state the banner is computed from so a field log
+        // Diagnostics: log the state the banner is computed from so a field log
         // shows exactly which branch hid it (IsActivated / expired / IsTrialActive).
         Log.Information("Trial banner check: IsActivated={Activated}, IsTrialActive={TrialActive}, DaysRemaining={Days}, TrialExpired={Expired}, TrialStart={Start}",
             license.IsActivated, trial.IsTrialActive, trial.DaysRemaining, trial.TrialExpired, trial.TrialStartDate);
@@ -253,8 +251,8 @@ public sealed partial class DashboardPage : Page
         else
         {
             // Not activated and no trial started yet.
-            var days2 = trial.DaysRemaining;
-            TrialDaysText.Text = days2 == 1 ? "1 day remaining in trial" : $"{days2} days remaining in trial";
+            var days = trial.DaysRemaining;
+            TrialDaysText.Text = days == 1 ? "1 day remaining in trial" : $"{days} days remaining in trial";
         }
     }
 
@@ -278,7 +276,7 @@ public sealed partial class DashboardPage : Page
         TotalTimeText.Text = t.TotalHours >= 1 ? $"{(int)t.TotalHours}:{t.Minutes:D2}" : $"{t.Minutes}:{t.Seconds:D2}";
         TotalRecordingsText.Text = stats.TotalTranscriptions.ToString();
 
-        // Story banner (Bugs 16, 17, 18)
+        // Story banner
         if (stats.TotalWords > 0)
         {
             StoryBanner.Visibility = Visibility.Visible;
@@ -301,7 +299,7 @@ public sealed partial class DashboardPage : Page
                 BannerTimeSavedText.Text = "";
             }
 
-            // Speed multiplier (Bug 18)
+            // Speed multiplier
             BannerSpeedText.Text = stats.SpeedMultiplier >= 1.1
                 ? $"{stats.SpeedMultiplier:F1}×"
                 : "";
@@ -312,7 +310,7 @@ public sealed partial class DashboardPage : Page
         }
     }
 
-    // MARK: - State Machine (US-008)
+    // MARK: - State Machine
 
     private async void OnRecordClicked(object sender, RoutedEventArgs e)
     {
