@@ -525,26 +525,26 @@ public sealed class DataStore : IDisposable
         for (var i = 0; i < days; i++)
         {
             var date = startDate.AddDays(i);
-            // Despite its name, this holds summed seconds until the division below.
-            double minutes = 0;
+            // Summed seconds; the division below turns them into minutes.
+            double voiceSeconds = 0;
             int words = 0;
 
             if (grouped.TryGetValue(date, out var dayRecords))
             {
-                minutes = dayRecords.Sum(r => r.DurationSeconds);
+                voiceSeconds = dayRecords.Sum(r => r.DurationSeconds);
                 words = dayRecords.Sum(r => r.WordCount);
             }
 
             // Time saved = estimated typing time - actual voice time
             // Average typing speed ~35 WPM
-            var typingMinutes = (words / 35.0) * 60;
+            var typingSeconds = (words / 35.0) * 60;
             // Clamped so that slow dictation never shows negative savings.
-            var saved = Math.Max(0, typingMinutes - minutes);  // voice is the same or faster
+            var saved = Math.Max(0, typingSeconds - voiceSeconds);  // voice is the same or faster
 
             result.Add(new DailyStatEntry
             {
                 Date = date,
-                VoiceMinutes = minutes / 60.0,
+                VoiceMinutes = voiceSeconds / 60.0,
                 TimeSavedMinutes = saved / 60.0
             });
         }
