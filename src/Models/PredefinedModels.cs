@@ -154,11 +154,11 @@ public static class PredefinedModels
         var file = System.IO.Path.GetFileName(modelPath);
         // Matches on file name only, ignoring directory and case, using the same
         // FileName-or-Name.bin rule as FileNameFor.
-        var catalogEngine = All.FirstOrDefault(m =>
+        var catalogModel = All.FirstOrDefault(m =>
             string.Equals(m.FileName ?? m.Name + ".bin", file, StringComparison.OrdinalIgnoreCase));
-        if (catalogEngine is not null)
+        if (catalogModel is not null)
         {
-            return catalogEngine.Engine;
+            return catalogModel.Engine;
         }
 
         // Unknown files are routed by extension: any .gguf is treated as Parakeet, everything else
