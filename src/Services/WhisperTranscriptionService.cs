@@ -413,9 +413,8 @@ public sealed class WhisperTranscriptionService : IDisposable
         // Dynamically size the audio context for the actual audio length so short
         // clips decode faster than with the full 30s context, capped at the model's
         // native 1500-token context.
-        int lenFor16k = samples.Length;
         // Convert to 10ms frames (16kHz / 160 = 100 frames/sec) and pick a context bucket.
-        int ctxFrames = lenFor16k / 160;
+        int ctxFrames = samples.Length / 160;
         // ctxFrames counts 10 ms frames. For example, a 6 s clip has 96,000 samples, which gives
         // 600 frames and the 768 bucket. A 4 s clip gives 400 frames and 512. Anything over 974
         // frames (about 9.7 s) uses the full 1500.
@@ -625,8 +624,7 @@ public sealed class WhisperTranscriptionService : IDisposable
                 sampleProvider = new WdlResamplingSampleProvider(sampleProvider, 16000);
             }
 
-            var result = ReadAllSamples(sampleProvider);
-            return result;
+            return ReadAllSamples(sampleProvider);
         });
     }
 
