@@ -39,7 +39,7 @@ namespace SelriLio.Services
         };
 
         // Fixed internal playback format — decoder resamples everything to this.
-        private static readonly WaveFormat PlaybackFormat = new(48000, 16, 1);
+        private static readonly WaveFormat PlaybackFormat = new(PlaybackSampleRate, 16, 1);
         /// <summary>
         /// Must stay equal to PlaybackFormat's sample rate. The decoder and the synth tone use it
         /// directly.
@@ -334,7 +334,7 @@ namespace SelriLio.Services
             using var reader = new AudioFileReader(path);
             // Stereo is mixed at half gain per side so that the sum stays within ±1. More than two
             // channels are averaged by MonoFromMultichannelSampleProvider.
-            ISampleProvider source = reader.WaveFormat.Channels switch
+            ISampleProvider sampleProvider = reader.WaveFormat.Channels switch
             {
                 1 => reader,
                 2 => new NAudio.Wave.SampleProviders.StereoToMonoSampleProvider(reader)
@@ -346,7 +346,6 @@ namespace SelriLio.Services
                 _ => throw new InvalidDataException($"Unsupported channel count: {reader.WaveFormat.Channels}")
             };
 
-            ISampleProvider sampleProvider = source;
             if (reader.WaveFormat.SampleRate != PlaybackSampleRate)
             {
                 sampleProvider = new NAudio.Wave.SampleProviders.WdlResamplingSampleProvider(
@@ -665,10 +664,9 @@ namespace SelriLio.Services
 
             try
             {
-                float vol = Volume;
                 // The volume is applied outside the lock so that the copy does not hold up other
                 // players.
-                byte[] scaledPcm = ApplyVolume(rawPcm, vol);
+                byte[] scaledPcm = ApplyVolume(rawPcm, Volume);
 
                 lock (_playLock)
                 {
