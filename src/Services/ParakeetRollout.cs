@@ -32,10 +32,9 @@ public static class ParakeetRollout
     public static WhisperModel FirstModelForNewInstall(
         string? language, WhisperModel whisperDefault, bool parakeetRuntimePresent)
     {
-        var english = IsEnglish(language);
         // The null-forgiving operator assumes the catalogue contains this name; if it does not, a
         // null is returned despite the non-null type.
-        return english && parakeetRuntimePresent ? Parakeet! : whisperDefault;
+        return IsEnglish(language) && parakeetRuntimePresent ? Parakeet! : whisperDefault;
     }
 
     /// <summary>
