@@ -288,7 +288,7 @@ namespace SelriLio.Views
             canvas.Children.Add(outerArc);
 
             // Red zone from 0 VU (70% of the sweep) to the end of the scale
-            var redZoneLocal = new Microsoft.UI.Xaml.Media.PathGeometry();
+            var redZoneGeometry = new Microsoft.UI.Xaml.Media.PathGeometry();
             var redZoneFigure = new Microsoft.UI.Xaml.Media.PathFigure();
             // Fraction 0.7 maps to -80 + 0.7*160 = 32°, which is where the "0" major tick sits, so
             // the red zone starts exactly at that tick.
@@ -306,10 +306,10 @@ namespace SelriLio.Views
                     cx + (radius + 2) * Math.Cos(zoneEndRad),
                     by + (radius + 2) * Math.Sin(zoneEndRad))
             });
-            redZoneLocal.Figures.Add(redZoneFigure);
+            redZoneGeometry.Figures.Add(redZoneFigure);
             var redZone = new Microsoft.UI.Xaml.Shapes.Path
             {
-                Data = redZoneLocal,
+                Data = redZoneGeometry,
                 Stroke = new SolidColorBrush(Windows.UI.Color.FromArgb(65, 255, 0, 0)),
                 StrokeThickness = 3
             };
