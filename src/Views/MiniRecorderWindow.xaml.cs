@@ -192,12 +192,12 @@ public sealed partial class MiniRecorderWindow : Window
         double scale = dpi == 0 ? 1.0 : dpi / 96.0;
         // Corner diameter in physical pixels. At 144 DPI the scale is 1.5, so 10 * 2 * 1.5 gives
         // 30 px. A DPI of 0 falls back to 96, a scale of 1.
-        int r = (int)Math.Round(CornerRadiusDip * 2 * scale); // corner ellipse diameter
+        int cornerDiameter = (int)Math.Round(CornerRadiusDip * 2 * scale); // corner ellipse diameter
 
         // The region's right and bottom edges are exclusive, so w + 1 and h + 1 keep the last
         // pixel column and row. CreateRoundRectRgn takes the corner ellipse's width and height,
         // hence the diameter rather than the radius.
-        IntPtr hRgn = CreateRoundRectRgn(0, 0, w + 1, h + 1, r, r);
+        IntPtr hRgn = CreateRoundRectRgn(0, 0, w + 1, h + 1, cornerDiameter, cornerDiameter);
         if (hRgn == IntPtr.Zero) return;
 
         // SetWindowRgn takes ownership of the region on success, so it is deleted here only when
@@ -224,10 +224,10 @@ public sealed partial class MiniRecorderWindow : Window
                  : 100;
 
         // Fixed 5px spacing, the bar group centered in the canvas
-        const double barSpacing = BarWidth + BarSpacing; // 5px
+        const double barPitch = BarWidth + BarSpacing; // 5px
         // The bar group is 18 * (3 + 2) - 2 = 88 px wide. In a 140 px canvas it starts at x = 26,
         // and in a canvas narrower than 88 px it starts at 0 and overflows to the right.
-        const double totalWidth = BarCount * barSpacing - BarSpacing; // 18*(3+2)-2=88px
+        const double totalWidth = BarCount * barPitch - BarSpacing; // 18*(3+2)-2=88px
         double x = Math.Max(0.0, (w - totalWidth) / 2);
 
         for (int i = 0; i < BarCount; i++)
@@ -245,7 +245,7 @@ public sealed partial class MiniRecorderWindow : Window
             Canvas.SetTop(bar, (CanvasH - BarMinH) / 2);
             WaveformCanvas.Children.Add(bar);
             _bars[i] = bar;
-            x += barSpacing;
+            x += barPitch;
         }
 
         _barsInitialized = true;
