@@ -77,15 +77,15 @@ public partial class DictionaryPage : Page
                     {
                         var pack = DictionaryPackService.FindById(source["pack:".Length..]);
                         if (pack == null) continue;
-                        var (a, s) = DictionaryPackService.InstallPack(pack.Id, store);
-                        added += a; skipped += s; names.Add(pack.Name);
+                        var (packAdded, packSkipped) = DictionaryPackService.InstallPack(pack.Id, store);
+                        added += packAdded; skipped += packSkipped; names.Add(pack.Name);
                     }
                     else if (source.StartsWith("preset:"))
                     {
                         var preset = DictionaryPresets.All.FirstOrDefault(p => p.Name == source["preset:".Length..]);
                         if (preset == null) continue;
-                        var (a, s) = InstallPreset(store, preset);
-                        added += a; skipped += s; names.Add(preset.Name);
+                        var (presetAdded, presetSkipped) = InstallPreset(store, preset);
+                        added += presetAdded; skipped += presetSkipped; names.Add(preset.Name);
                         // Only the first selected preset that has a non-empty recommended prompt
                         // is offered, so selecting several prompt-bearing presets offers just one
                         // of them.
