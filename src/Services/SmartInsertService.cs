@@ -223,8 +223,7 @@ public static class SmartInsertService
             bool needsLeadingSpace = before is { Length: > 0 }
                 && !char.IsWhiteSpace(before[^1]);
 
-            var result = ApplyFormatting(text, stripCap, stripPunct, forceCapFirst, needsLeadingSpace);
-            return result;
+            return ApplyFormatting(text, stripCap, stripPunct, forceCapFirst, needsLeadingSpace);
         }
         catch (Exception ex)
         {
