@@ -1,3 +1,5 @@
+using SelriLio.Models;
+
 namespace SelriLio.Services;
 
 public static class HotkeySwallowPolicy
@@ -20,8 +22,8 @@ public static class HotkeySwallowPolicy
 
         return hotkeyVk switch
         {
-            0x10 or 0xA0 or 0xA1 => false, // Shift, LShift, RShift
-            0x11 or 0xA2 or 0xA3 => false, // Ctrl, LCtrl, RCtrl
+            HotkeyTypeExtensions.VK_SHIFT or HotkeyTypeExtensions.VK_LSHIFT or HotkeyTypeExtensions.VK_RSHIFT => false, // Shift, LShift, RShift
+            HotkeyTypeExtensions.VK_CONTROL or HotkeyTypeExtensions.VK_LCONTROL or HotkeyTypeExtensions.VK_RCONTROL => false, // Ctrl, LCtrl, RCtrl
             VK_LWIN or VK_RWIN => false,
             _ => true
         };
