@@ -168,12 +168,12 @@ namespace SelriLio.Services
         {
             private static HttpClient CreateClient()
             {
-                var c = new HttpClient(new HttpClientHandler { AllowAutoRedirect = true });
+                var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = true });
                 // The library passes its own timeout per call, enforced by TimeoutCts, so a
                 // client-wide limit would cut long downloads short.
-                c.Timeout = Timeout.InfiniteTimeSpan; // per-request cancellation applies
-                c.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", AppVersionInfo.UserAgent);
-                return c;
+                client.Timeout = Timeout.InfiniteTimeSpan; // per-request cancellation applies
+                client.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", AppVersionInfo.UserAgent);
+                return client;
             }
 
             /// <summary>
