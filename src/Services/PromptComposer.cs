@@ -84,14 +84,14 @@ public static class PromptComposer
     // by the vocabulary.
     private static bool LooksLikeData(string replacement)
     {
-        var t = replacement.Trim();
+        var trimmed = replacement.Trim();
         // This reuses MaxTerms (40) as a character limit, so any replacement over 40 characters is
         // rejected.
-        if (t.Length > MaxTerms) return true;                                   // longer than a vocab term
-        if (t.Contains('@') || t.Contains("://") || t.Contains('\n') || t.Contains('\r')) return true;
+        if (trimmed.Length > MaxTerms) return true;                             // longer than a vocab term
+        if (trimmed.Contains('@') || trimmed.Contains("://") || trimmed.Contains('\n') || trimmed.Contains('\r')) return true;
         // Splits on spaces only. Example: "New York City Hall" has 4 words and is rejected; "New
         // York City" passes.
-        return t.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length > 3;
+        return trimmed.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length > 3;
     }
 
     /// <summary>
