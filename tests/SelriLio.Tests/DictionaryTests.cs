@@ -47,7 +47,7 @@ public sealed class DictionaryTests
         Assert.Equal(installed, DictionaryPackService.InstallPack("software", store));
         Assert.Equal(new[] { "pack:software" }, DictionaryPackService.InstalledPackSources(store));
 
-        Assert.Equal(installed.Item1, DictionaryPackService.UninstallPack("software", store));
+        Assert.Equal(installed.added, DictionaryPackService.UninstallPack("software", store));
         Assert.Equal("mine", Assert.Single(store.GetAllReplacements()).Replacement);
     }
 
