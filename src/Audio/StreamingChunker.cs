@@ -7,7 +7,7 @@ namespace SelriLio.Audio;
 /// when possible — never mid-word), each with a short overlap from the previous cut.
 /// <para>
 /// All methods are called from one thread (the capture drain / hotkey-release thread in
-/// <see cref="SelriLio.State.StateMachine"/>); nothing here is thread-safe.
+/// <see cref="SelriLio.State.AppState"/>); nothing here is thread-safe.
 /// </para>
 /// </summary>
 public sealed class StreamingChunker

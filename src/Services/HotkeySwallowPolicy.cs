@@ -1,4 +1,4 @@
-using SelriLio.Models;
+using static SelriLio.Models.HotkeyTypeExtensions;
 
 namespace SelriLio.Services;
 
@@ -22,8 +22,8 @@ public static class HotkeySwallowPolicy
 
         return hotkeyVk switch
         {
-            HotkeyTypeExtensions.VK_SHIFT or HotkeyTypeExtensions.VK_LSHIFT or HotkeyTypeExtensions.VK_RSHIFT => false, // Shift, LShift, RShift
-            HotkeyTypeExtensions.VK_CONTROL or HotkeyTypeExtensions.VK_LCONTROL or HotkeyTypeExtensions.VK_RCONTROL => false, // Ctrl, LCtrl, RCtrl
+            VK_SHIFT or VK_LSHIFT or VK_RSHIFT => false, // Shift, LShift, RShift
+            VK_CONTROL or VK_LCONTROL or VK_RCONTROL => false, // Ctrl, LCtrl, RCtrl
             VK_LWIN or VK_RWIN => false,
             _ => true
         };
