@@ -1370,7 +1370,7 @@ public partial class SettingsPage : Page
         {
             return;
         }
-        // The slider runs from 0 to 1000 in steps of 50, as set in XAML, so ms stays in that
+        // The slider runs from 50 to 1000 in steps of 50, as set in XAML, so ms stays in that
         // range.
         var ms = (int)e.NewValue;
         _appState.HotkeyManager.MiddleClickDelayMs = ms;
