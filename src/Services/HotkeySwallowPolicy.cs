@@ -22,8 +22,8 @@ public static class HotkeySwallowPolicy
 
         return hotkeyVk switch
         {
-            VK_SHIFT or VK_LSHIFT or VK_RSHIFT => false, // Shift, LShift, RShift
-            VK_CONTROL or VK_LCONTROL or VK_RCONTROL => false, // Ctrl, LCtrl, RCtrl
+            VK_SHIFT or VK_LSHIFT or VK_RSHIFT => false,
+            VK_CONTROL or VK_LCONTROL or VK_RCONTROL => false,
             VK_LWIN or VK_RWIN => false,
             _ => true
         };
